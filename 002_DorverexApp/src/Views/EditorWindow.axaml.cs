@@ -1,0 +1,23 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using Dorverex.App.ViewModels;
+using Dorverex.Core.I18n;
+
+namespace Dorverex.App.Views;
+
+// The image editor.
+public partial class EditorWindow : Window
+{
+    /// <summary>
+    /// Builds the window from its XAML and attaches the current skin; the view model is supplied as
+    /// DataContext elsewhere.
+    /// </summary>
+    public EditorWindow()
+    {
+        InitializeComponent();
+        Services.SkinManager.Attach(this);
+    }
+}
