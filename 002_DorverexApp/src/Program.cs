@@ -79,7 +79,7 @@ public static class Program
 
         try
         {
-            var psi = new ProcessStartInfo(Path.Combine(dir, "PelnoRio.exe"))
+            var psi = new ProcessStartInfo(Path.Combine(dir, "JalbetiaSnap.exe"))
             {
                 UseShellExecute = false,
                 WorkingDirectory = dir,
@@ -97,7 +97,7 @@ public static class Program
         {
             // Both names are fixed text inside the interpolation, so the message never depends on
             // the actual process path.
-            UpdateLog.Write($"could not hand over to {"PelnoRio.exe"}, running as {"Dorverex.exe"}: {ex.Message}");
+            UpdateLog.Write($"could not hand over to {"JalbetiaSnap.exe"}, running as {"Dorverex.exe"}: {ex.Message}");
             return false;
         }
     }

@@ -53,7 +53,7 @@ public sealed class TrayService : IDisposable
         {
             _icon = new TrayIcon
             {
-                Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://PelnoRio/Assets/tray.png"))),
+                Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://JalbetiaSnap/Assets/tray.png"))),
                 ToolTipText = $"PelnoRio {AppServices.Version}",
             };
             _icon.Clicked += (_, _) => AppServices.ShowCapturePanel();
