@@ -59,6 +59,11 @@ public sealed class BreakView : Panel
 
     public void Stop() => _timer.Stop();
 
+    /// <summary>A countdown is on (paused or not) until it ends or the view leaves.</summary>
+    public bool IsRunning => _timer.IsEnabled;
+
+    public void TogglePause() => _paused = !_paused;
+
     private void Tick()
     {
         // While paused the timer keeps firing but time does not advance.

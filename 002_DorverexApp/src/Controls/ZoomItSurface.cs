@@ -33,6 +33,8 @@ public sealed partial class ZoomItSurface : Control
     private readonly EffectCache _effects;
     private readonly double _k;                 // image px per logical DIP
     private readonly Size2 _size;
+    private double ImgW => _shot.Width;
+    private double ImgH => _shot.Height;
     private readonly DispatcherTimer _caretTimer;
     private readonly DispatcherTimer _noteTimer;
 
@@ -548,7 +550,7 @@ public sealed partial class ZoomItSurface : Control
                 ? new PenAnnotation { Points = [start, start], Blur = true, Width = width, Color = _pen.Hex }
                 : new LineAnnotation { A = start, B = start, Arrow = false, Width = width, Color = _pen.Hex, Opacity = _pen.Highlight ? 0.4 : 1 },
             StrokeShape.Arrow => new LineAnnotation { A = start, B = start, Arrow = true, Width = width, Color = _pen.Hex, Opacity = _pen.Highlight ? 0.4 : 1 },
-            StrokeShape.Rectangle => _pen.Blur
+            StrokeShape.Rect => _pen.Blur
                 ? new BlurAnnotation { Box = new Box(start.X, start.Y, 0, 0), Style = BlurStyle.Pixelate, Strength = 12, Width = 0 }
                 : new RectAnnotation { Box = new Box(start.X, start.Y, 0, 0), CornerRadius = 0, Width = width, Color = _pen.Hex, Fill = _pen.Highlight ? _pen.Hex : null, Opacity = _pen.Highlight ? 0.4 : 1 },
             StrokeShape.Ellipse => new EllipseAnnotation { Box = new Box(start.X, start.Y, 0, 0), Width = width, Color = _pen.Hex, Fill = _pen.Highlight ? _pen.Hex : null, Opacity = _pen.Highlight ? 0.4 : 1 },
@@ -784,7 +786,7 @@ public sealed partial class ZoomItSurface : Control
         var title = Loc.T("zoomit.mode." + mode);
         var hint = Loc.T("zoomit.hint." + mode);
         var skin = SkinManager.Current;
-        var classic = skin.Id == SkinId.Classic;
+        var classic = skin.Id == SkinId.Winamp;
         var overlayFace = new Typeface(SkinManager.OverlayFont);
         var overlayBold = new Typeface(SkinManager.OverlayFont, weight: SkinManager.OverlayWeight);
         var header = new FormattedText(title, System.Globalization.CultureInfo.CurrentUICulture,

@@ -214,7 +214,7 @@ public static class AnnotationRenderer
         using DrawingContext.PushedState op = ctx.PushOpacity(t.Opacity);
         switch (t.Background)
         {
-            case TextBackground.Fill:
+            case TextBackground.Solid:
                 ctx.DrawRectangle(BrushFor(t.BackgroundColor), null, new RoundedRect(ToRect(b), 4));
                 break;
             case TextBackground.Outline:

@@ -168,11 +168,11 @@ internal static class SmokeTest
                 .Add(new RectAnnotation { Box = new Box(w * 0.35, h * 0.15, w * 0.25, h * 0.2), Width = 6, Color = "#0A84FF" })
                 .Add(new EllipseAnnotation { Box = new Box(w * 0.65, h * 0.15, w * 0.2, h * 0.2), Width = 6, Color = "#34C759" })
                 .Add(new HighlightAnnotation { Box = new Box(w * 0.1, h * 0.45, w * 0.3, h * 0.06), Color = "#FFCC00", Opacity = 0.45 })
-                .Add(new TextAnnotation { Box = new Box(w * 0.45, h * 0.45, w * 0.4, h * 0.1), Text = "PelnoRio smoke test – szöveg", FontSize = h * 0.04, Background = TextBackground.Filled, Color = "#FFFFFF" })
+                .Add(new TextAnnotation { Box = new Box(w * 0.45, h * 0.45, w * 0.4, h * 0.1), Text = "PelnoRio smoke test – szöveg", FontSize = h * 0.04, Background = TextBackground.Solid, Color = "#FFFFFF" })
                 .Add(new CalloutAnnotation { Box = new Box(w * 0.1, h * 0.6, w * 0.25, h * 0.12), Tail = new Pt(w * 0.4, h * 0.8), Text = "Buborék", FontSize = h * 0.03 })
                 .Add(new StepAnnotation { Center = new Pt(w * 0.5, h * 0.7), Number = 1, Size = h * 0.06 })
                 .Add(new StepAnnotation { Center = new Pt(w * 0.56, h * 0.7), Number = 2, Size = h * 0.06, Color = "#0A84FF" })
-                .Add(new BlurAnnotation { Box = new Box(w * 0.65, h * 0.6, w * 0.15, h * 0.15), Strength = 16, Style = BlurStyle.Gaussian })
+                .Add(new BlurAnnotation { Box = new Box(w * 0.65, h * 0.6, w * 0.15, h * 0.15), Strength = 16, Style = BlurStyle.Blur })
                 .Add(new BlurAnnotation { Box = new Box(w * 0.82, h * 0.6, w * 0.12, h * 0.15), Strength = 20, Style = BlurStyle.Pixelate })
                 .Add(new MagnifierAnnotation { Source = new Box(w * 0.45, h * 0.82, w * 0.08, h * 0.06), Box = new Box(w * 0.56, h * 0.8, w * 0.16, h * 0.12), Factor = 2, Color = "#FF9500" })
                 .Add(new PenAnnotation { Points = Enumerable.Range(0, 40).Select(i => new Pt(w * 0.1 + i * w * 0.005, h * 0.9 + Math.Sin(i / 3.0) * h * 0.02)).ToList(), Width = 6, Color = "#FF2D92" })
@@ -301,7 +301,7 @@ internal static class SmokeTest
             document = document
                 .Add(new LineAnnotation { A = new Pt(w * 0.62, h * 0.18), B = new Pt(w * 0.4, h * 0.36), Width = 7, Color = "#34C759" })
                 .Add(new RectAnnotation { Box = new Box(w * 0.08, h * 0.42, w * 0.38, h * 0.3), Width = 5, Color = "#34C759" })
-                .Add(new TextAnnotation { Box = new Box(w * 0.55, h * 0.52, w * 0.38, h * 0.1), Text = "Ship it in 1.0", FontSize = h * 0.045, Background = TextBackground.Filled, Color = "#FFFFFF" })
+                .Add(new TextAnnotation { Box = new Box(w * 0.55, h * 0.52, w * 0.38, h * 0.1), Text = "Ship it in 1.0", FontSize = h * 0.045, Background = TextBackground.Solid, Color = "#FFFFFF" })
                 .Add(new StepAnnotation { Center = new Pt(w * 0.5, h * 0.8), Number = 1, Size = h * 0.07, Color = "#34C759" });
             vm.Push(document);
             vm.SelectedId = document.Annotations[1].Id;

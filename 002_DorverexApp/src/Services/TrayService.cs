@@ -6,7 +6,6 @@ using Avalonia.Platform;
 using Dorverex.Core.Branding;
 using Dorverex.Core.I18n;
 using Dorverex.Core.Settings;
-using Dorverex.App.Helpers;
 using Dorverex.App.Views;
 
 namespace Dorverex.App.Services;
@@ -86,7 +85,7 @@ public sealed class TrayService : IDisposable
             menu.Add(new NativeMenuItemSeparator());
         }
 
-        menu.Add(Item(Loc.T("tray.open"), AppServices.ShowCapturePanel));
+        menu.Add(Item(Loc.T("tray.open"), () => AppServices.ShowCapturePanel()));
 
         menu.Add(new NativeMenuItemSeparator());
         menu.Add(Item(Loc.T("tray.capture") + "\t" + AppServices.DisplayHotkey(hotkeys.Capture),

@@ -84,6 +84,12 @@ public sealed partial class EditorViewModel : ObservableObject
 
     public string ZoomText => $"{Math.Round(Zoom * 100)}%";
 
+    public bool HasCrop => Document?.Crop != null;
+    /// <summary>The crop panel shows while cropping or while a crop is applied.</summary>
+    public bool ShowCrop => Tool == EditorTool.Crop || HasCrop;
+    public bool HasPendingCrop => PendingCrop != null;
+    public bool IsEditingText => EditingId != null;
+
     // What the options dock should show: the selection's styles while it exists,
     // otherwise whatever the active tool would create.
     public bool HasSelection => Selected != null;
@@ -133,7 +139,7 @@ public sealed partial class EditorViewModel : ObservableObject
                 {
                     // The stored size is replaced by the loaded image's own size, so the document
                     // always matches the pixels even if the sidecar holds other dimensions.
-                    doc = DocumentJson.Deserialize(File.ReadAllText(sidecar)).document
+                    doc = DocumentJson.Deserialize(File.ReadAllText(sidecar)).Doc
                         with { Width = pixels.Width, Height = pixels.Height };
                 }
                 catch
@@ -554,7 +560,7 @@ public sealed partial class EditorViewModel : ObservableObject
         EditingId = id;
     }
 
-    public void EndTextEdit(bool commit)
+    public void EndTextEdit(bool commit = true)
     {
         if (EditingId is not { } id || Document == null) return;
         // Cleared before any push so a re-entrant call from Undo or Redo finds no edit open.

@@ -5,12 +5,6 @@ namespace Dorverex.App.Views;
 
 public partial class CaptureWindow : Window
 {
-    public CaptureWindow()
-    {
-        InitializeComponent();
-        KeyDown += OnKeyDown;
-    }
-
     private void OnKeyDown(object? sender, KeyEventArgs e)
     {
         // Ctrl+P runs ZoomIt pause only when the bound view model's command can execute; otherwise

@@ -9,11 +9,12 @@ public partial class CaptureWindow : Window
     public CaptureWindow()
     {
         InitializeComponent();
-        DataContext = new CaptureViewModel();
+        DataContext = new MainWindowViewModel();
         SkinManager.Attach(this);
+        KeyDown += OnKeyDown;
         // Runs on every focus gain, so the recent list also refreshes after returning from another
         // window.
-        Activated += (_, _) => (DataContext as CaptureViewModel)?.RefreshRecent();
+        Activated += (_, _) => (DataContext as MainWindowViewModel)?.RefreshRecent();
         // Minimised to tray: restore the normal state and hide the window instead.
         PropertyChanged += (_, e) =>
         {

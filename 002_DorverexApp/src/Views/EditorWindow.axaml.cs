@@ -11,13 +11,4 @@ namespace Dorverex.App.Views;
 // The image editor.
 public partial class EditorWindow : Window
 {
-    /// <summary>
-    /// Builds the window from its XAML and attaches the current skin; the view model is supplied as
-    /// DataContext elsewhere.
-    /// </summary>
-    public EditorWindow()
-    {
-        InitializeComponent();
-        Services.SkinManager.Attach(this);
-    }
 }

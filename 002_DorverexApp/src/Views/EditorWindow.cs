@@ -157,7 +157,7 @@ public partial class EditorWindow : Window
             case Key.E: _vm.Tool = EditorTool.Ellipse; break;
             case Key.P: _vm.Tool = EditorTool.Pen; break;
             // Shift+H picks the highlighter and plain H the marker.
-            case Key.H: _vm.Tool = shift ? EditorTool.Highlighter : EditorTool.Marker; break;
+            case Key.H: _vm.Tool = shift ? EditorTool.Highlighter : EditorTool.Highlight; break;
             case Key.T: _vm.Tool = EditorTool.Text; break;
             case Key.C: _vm.Tool = EditorTool.Callout; break;
             case Key.N: _vm.Tool = EditorTool.Step; break;

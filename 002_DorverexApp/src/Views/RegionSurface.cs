@@ -115,6 +115,7 @@ internal sealed class RegionSurface : Control
                     Confirm();
                 break;
             // HasFlag on the combined value needs both Control and Shift held.
+            case Key.Space:
             case Key.F when e.KeyModifiers.HasFlag(KeyModifiers.Control | KeyModifiers.Shift):
                 ConfirmScreen();
                 break;
@@ -309,8 +310,8 @@ internal sealed class RegionSurface : Control
         ctx.DrawImage(_shot, new Rect(0, 0, _shot.PixelSize.Width, _shot.PixelSize.Height), full);
 
         var scrim = new ImmutableSolidColorBrush(Color.Parse(SkinManager.Current.Scrim), 0.5);
-        var accent = FindResource("SkinAccentBrush") as IBrush ?? Brushes.DodgerBlue;
-        var accentBright = FindResource("SkinAccentBrightBrush") as IBrush ?? Brushes.White;
+        var accent = this.FindResource("SkinAccentBrush") as IBrush ?? Brushes.DodgerBlue;
+        var accentBright = this.FindResource("SkinAccentBrightBrush") as IBrush ?? Brushes.White;
         var label = new ImmutableSolidColorBrush(Color.Parse(SkinManager.Current.Overlay), 0.9);
 
         if (_session.WindowMode)

@@ -5,12 +5,9 @@ using Avalonia.Platform;
 using Avalonia.Controls.Shapes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
-using Dorverex.App.Platform.Hotkeys;
 using Dorverex.App.Services;
 using Dorverex.App.Platform.Windows;
 using Dorverex.Core.Geometry;
-using Dorverex.Core.Input;
-using Dorverex.Core.Preview;
 
 namespace Dorverex.App.Views;
 

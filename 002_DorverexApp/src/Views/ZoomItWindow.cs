@@ -21,6 +21,11 @@ public sealed class ZoomItWindow : Window
 
     public static void CloseIfOpen() => _open?.Close();
 
+    /// <summary>A break countdown is showing.</summary>
+    public static bool IsBreakRunning => _open is { } open && open._break.IsVisible && open._break.IsRunning;
+
+    public static void TogglePause() => _open?._break.TogglePause();
+
     public static void Activate(ZoomItMode mode) => Activate(mode, null);
 
     internal static void Activate(ZoomItMode mode, CapturedImage? frozen)
@@ -31,7 +36,7 @@ public sealed class ZoomItWindow : Window
         {
             open.Switch(mode);
             open.Activate();
-            Foreground.Take(open);
+            Dorverex.App.Platform.Windows.Foreground.Take(open);
             return;
         }
         var platform = AppServices.Platform;
@@ -57,7 +62,7 @@ public sealed class ZoomItWindow : Window
         win.Closed += (_, _) => { if (ReferenceEquals(_open, win)) _open = null; };
         win.Show();
         win.Activate();
-        Foreground.Take(win);
+        Dorverex.App.Platform.Windows.Foreground.Take(win);
     }
 
     private readonly ZoomItSurface _surface;

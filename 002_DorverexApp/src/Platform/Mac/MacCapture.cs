@@ -45,9 +45,9 @@ internal sealed class MacCapture : ICapturePlatform
             // not pixels.
             screens.Add(new ScreenInfo(
                 Index: i,
-                Name: $"Display {i + 1}",
+                DisplayName: $"Display {i + 1}",
                 BoundsPx: new Box(bounds.Origin.X, bounds.Origin.Y, bounds.Size.Width, bounds.Size.Height),
-                ScaleFactor: scale,
+                Scale: scale,
                 IsPrimary: ids[i] == main) { PlatformId = ids[i] });
         }
 
