@@ -95,22 +95,14 @@ public static class AppServices
         Tray.Update();
     }
 
-    private static string PicturesFolder
-    {
-        get
-        {
-            var pictures = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
-            return pictures.Length > 0 ? pictures
-                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Pictures");
-        }
-    }
+    private static string PicturesFolder =>
+        Environment.GetFolderPath(Environment.SpecialFolder.MyPictures, Environment.SpecialFolderOption.DoNotVerify);
 
     /// <summary>The stored capture folder, moved off the old build's default and out of the old data folder.</summary>
     private static string ResolveCaptureFolder(string stored)
     {
         var folder = LegacyMigration.AdoptCaptureFolder(stored, PicturesFolder, Directory.Exists);
-        var parent = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        return LegacyMigration.RebaseIntoNewDataFolder(folder, LegacyMigration.LegacyDataFolder(parent), AppPaths.DataFolder);
+        return LegacyMigration.RebaseIntoNewDataFolder(folder, LegacyMigration.LegacyDataFolder(AppPaths.AppDataParent), AppPaths.DataFolder);
     }
 
     /// <summary>Registers the capture shortcuts and, while ZoomIt is on, its three; each refusal is a problem.</summary>

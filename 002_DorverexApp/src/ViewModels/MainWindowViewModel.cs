@@ -31,7 +31,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private static UpdateService U => AppServices.Updates;
 
     /// <summary>Re-reads every derived value.</summary>
-    private void Refresh() => OnPropertyChanged(new PropertyChangedEventArgs(string.Empty));
+    private void Refresh()
+    {
+        OnPropertyChanged(new PropertyChangedEventArgs(string.Empty));
+        // New delay labels reset the combo box's selection; the index is read again after them.
+        OnPropertyChanged(nameof(DelayIndex));
+    }
 
     private static void Update(Func<AppSettings, AppSettings> change) => AppServices.Update(change);
 
