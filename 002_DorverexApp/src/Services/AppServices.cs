@@ -61,6 +61,8 @@ public static class AppServices
 
         var args = desktop.Args ?? [];
         if (!args.Contains(LegacyMigration.MinimizedArg)) ShowCapturePanel();
+        // The tray menu is built once per Update; an offer appearing or snoozed rebuilds it.
+        Updates.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(UpdateService.HasOffer)) Tray.Update(); };
         Updates.Start(args);
         if (SmokeTest.Enabled) Dispatcher.UIThread.Post(() => _ = SmokeTest.RunAsync());
     }
