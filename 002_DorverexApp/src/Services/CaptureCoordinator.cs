@@ -41,11 +41,12 @@ public sealed class CaptureCoordinator
         {
             if (!platform.IsSupported) throw new PlatformNotSupportedException("Capturing is only available on Windows and macOS.");
 
+            // The delay runs before the windows hide, so the panel can show its countdown.
+            if (settings.DelaySeconds > 0) await Task.Delay(settings.DelaySeconds * 1000);
             AppServices.HideForCapture();
             // Gives the hidden windows time to leave the screen before the grab; macOS is given a
             // longer wait.
             await Task.Delay(AppPaths.IsMac ? 350 : 250);
-            if (settings.DelaySeconds > 0) await Task.Delay(settings.DelaySeconds * 1000);
 
             var screens = platform.GetScreens();
             if (screens.Count == 0) throw new InvalidOperationException("No display found.");

@@ -82,6 +82,9 @@ public sealed class RegionSelectWindow : Window
             _surface.Focus();
         };
         KeyDown += (_, e) => _surface.HandleKey(e);
+        // A press that ends the pick closes this window before its release arrives; the press's
+        // pointer capture would outlive the window and swallow the app's next click.
+        PointerPressed += (_, e) => { if (session.IsDone) e.Pointer.Capture(null); };
         Deactivated += (_, _) =>
         {
         };
