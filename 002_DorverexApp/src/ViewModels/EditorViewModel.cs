@@ -68,6 +68,10 @@ public sealed partial class EditorViewModel : ObservableObject
             (_, _) => { _autosave.Stop(); SaveSidecar(); });
         _statusTimer = new DispatcherTimer(TimeSpan.FromSeconds(3), DispatcherPriority.Background,
             (_, _) => { _statusTimer.Stop(); Status = ""; });
+        // This constructor starts a timer at once; both run only when an edit or a message starts
+        // them, or a fresh editor would report its marks saved.
+        _autosave.Stop();
+        _statusTimer.Stop();
         // Captures can be added off the UI thread, so the refresh is posted to the UI thread
         // before it touches the bound collection.
         AppServices.Capture.CaptureAdded += _ => Dispatcher.UIThread.Post(RefreshRecent);

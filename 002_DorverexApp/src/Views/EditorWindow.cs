@@ -27,6 +27,7 @@ public partial class EditorWindow : Window
         // zoom, scroll or the item's bounds change; it runs only between the Start and Stop in
         // OnEditingChanged.
         _editorPlacement = new DispatcherTimer(TimeSpan.FromMilliseconds(60), DispatcherPriority.Background, (_, _) => PlaceTextEditor());
+        _editorPlacement.Stop();
         _vm.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(_vm.IsEditingText))
@@ -35,7 +36,9 @@ public partial class EditorWindow : Window
         // Clicking away from the text box commits the edit; the IsEditingText check keeps a focus
         // loss caused by ending the edit from ending it twice.
         TextEditor.LostFocus += (_, _) => { if (_vm.IsEditingText) _vm.EndTextEdit(); };
-        TextEditor.KeyDown += OnTextEditorKeyDown;
+        // Tunnelling, so Ctrl+Enter reaches the handler before the multi-line text box takes it
+        // as a new line.
+        TextEditor.AddHandler(KeyDownEvent, OnTextEditorKeyDown, RoutingStrategies.Tunnel);
         KeyDown += OnWindowKeyDown;
         Opened += (_, _) => Canvas.Focus();
         Closed += (_, _) => _vm.Close();
