@@ -200,16 +200,21 @@ public sealed class EditorCanvas : Control
     {
         base.OnPointerPressed(e);
         if (_vm == null || !e.GetCurrentPoint(this).Properties.IsLeftButtonPressed) return;
+        // A press outside the open text box only ends the edit (taking the focus ends it too).
+        bool editing = _vm.IsEditingText;
         Focus();
-        // A press outside the text box ends an open edit before anything else happens.
-        if (_vm.IsEditingText) _vm.EndTextEdit();
+        e.Handled = true;
+        if (editing)
+        {
+            _vm.EndTextEdit();
+            return;
+        }
         if (_vm.Document is not { } doc) return;
 
         _startView = _lastView = e.GetPosition(this);
         _start = ToImage(_startView);
         _before = doc;
         _moved = false;
-        e.Handled = true;
 
         switch (_vm.Tool)
         {
