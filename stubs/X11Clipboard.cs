@@ -13,6 +13,28 @@ internal static class X11Clipboard
 {
     private static readonly DataFormat<byte[]> Png = DataFormat.CreateBytesPlatformFormat("image/png");
 
+    /// <summary>Holds the server's CLIPBOARD atom for the life of the process.</summary>
+    private static nint _atomHolder;
+
+    /// <summary>
+    /// Avalonia looks the CLIPBOARD atom up once at start and never creates it, so on a bare X
+    /// server that no clipboard client has used yet it could never own the clipboard. The atom is
+    /// made before Avalonia starts, on a connection kept open so that the server keeps it.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void MakeClipboardAtom()
+    {
+        if (OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()
+            || string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) return;
+        try
+        {
+            Xlib.XInitThreads();
+            _atomHolder = Xlib.XOpenDisplay(null);
+            if (_atomHolder != 0) Xlib.XInternAtom(_atomHolder, "CLIPBOARD", false);
+        }
+        catch (DllNotFoundException) { }
+    }
+
     public static void SetImage(byte[] png) => Dispatcher.UIThread.Post(async () =>
     {
         // Any of the app's windows reaches the clipboard, shown or hidden; with none open (tray
