@@ -54,6 +54,9 @@ public static class AppServices
             CaptureFolder = LegacyMigration.DefaultCaptureFolder(PicturesFolder, Directory.Exists),
             Hotkeys = HotkeySettings.DefaultsFor(AppPaths.IsMac),
             HotkeyPreset = HotkeySettings.DefaultPreset(AppPaths.IsMac),
+            // A first run's settings are already current; saved as 0, a "dark" chosen now would
+            // be taken for the pre-upgrade dark and turned into aurora at the next start.
+            SettingsVersion = SettingsStore.CurrentVersion,
         };
         var loaded = SettingsStore.Load(SettingsPath, defaults);
         Settings = loaded with { CaptureFolder = ResolveCaptureFolder(loaded.CaptureFolder) };
