@@ -101,8 +101,9 @@ public sealed class ZoomItWindow : Window
         Content = host;
         SkinManager.Attach(this);
         // While the break screen is shown it takes all key presses, so zoom and drawing keys do
-        // nothing.
-        KeyDown += (_, e) =>
+        // nothing. Keys are taken on the way in (tunnel), before focus navigation swallows Tab,
+        // the ellipse modifier.
+        AddHandler(KeyDownEvent, (_, e) =>
         {
             if (_break.IsVisible)
             {
@@ -110,7 +111,7 @@ public sealed class ZoomItWindow : Window
                 return;
             }
             _surface.HandleKey(e);
-        };
+        }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         KeyUp += (_, e) =>
             _surface.HandleKeyUp(e);
         TextInput += (_, e) =>
