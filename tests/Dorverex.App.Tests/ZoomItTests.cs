@@ -106,8 +106,8 @@ public class ZoomItTests
         Assert.InRange(At(shot, 0, 80).R, 71, 73);
         Assert.InRange(At(shot, 200, 80).R, 151, 153);
 
+        // Two quick presses: the second steps on from where the first is heading.
         Key(window, PhysicalKey.ArrowDown);
-        Settle();
         Key(window, PhysicalKey.ArrowDown);
         Settle();
         // Level 1.5: x 0..200 shows 40..173.
@@ -211,7 +211,14 @@ public class ZoomItTests
         Key(window, PhysicalKey.G);
         window.MouseMove(new Point(20, 20));
         Key(window, PhysicalKey.T);
-        window.KeyTextInput("HHHH");
+        // As on X11 and Windows, a key press brings its text only when it was left unhandled.
+        var handled = false;
+        window.AddHandler(InputElement.KeyDownEvent, (_, e) => handled = e.Handled, handledEventsToo: true);
+        foreach (var _ in "HHHH")
+        {
+            Key(window, PhysicalKey.H);
+            if (!handled) window.KeyTextInput("H");
+        }
         Key(window, PhysicalKey.Escape);
         shot = Save(window, folder);
         var green = Enumerable.Range(20, 100).SelectMany(x => Enumerable.Range(20, 40).Select(y => At(shot, x, y)))

@@ -311,9 +311,12 @@ public sealed partial class ZoomItSurface : Control
 
     private void ZoomBy(int dir)
     {
-        var next = ZoomMath.NextLevel(_view.Level, dir);
+        // A step during a running zoom goes on from the level that zoom is heading for, so quick
+        // wheel notches each count.
+        var from = _animating ? _animTo : _view.Level;
+        var next = ZoomMath.NextLevel(from, dir);
         // At the edge of the level range NextLevel returns the same value and no animation starts.
-        if (next == _view.Level) return;
+        if (next == from) return;
         Animate(_view.Level, next, _pointer, _follow);
     }
 
@@ -328,7 +331,8 @@ public sealed partial class ZoomItSurface : Control
     {
         var ctrl = e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta);
         var shift = e.KeyModifiers.HasFlag(KeyModifiers.Shift);
-        // Every key is marked handled so nothing reaches other handlers while the surface is open.
+        // Keys are marked handled so nothing reaches other handlers while the surface is open;
+        // typing hands text keys back (TypeKey).
         e.Handled = true;
 
         if (e.Key == Key.Tab)
@@ -439,6 +443,11 @@ public sealed partial class ZoomItSurface : Control
                 if (_typing.Text.Length > 0)
                     _typing = _typing with { Text = _typing.Text[..^1] };
                 InvalidateVisual();
+                return;
+            default:
+                // Left unhandled: the platform sends a key's text as TextInput (HandleText) only
+                // when nobody handled the key press.
+                e.Handled = false;
                 return;
         }
     }
