@@ -24,7 +24,9 @@ public sealed class MatrixRain : Control
     public MatrixRain()
     {
         IsHitTestVisible = false;
-        _timer = new DispatcherTimer(TimeSpan.FromMilliseconds(80), DispatcherPriority.Background, (_, _) => Step());
+        // Not the constructor that takes the callback: that one starts the timer before any skin is known.
+        _timer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(80) };
+        _timer.Tick += (_, _) => Step();
         AttachedToVisualTree += (_, _) => { SkinManager.Changed += OnSkinChanged; OnSkinChanged(); };
         DetachedFromVisualTree += (_, _) => { SkinManager.Changed -= OnSkinChanged; _timer.Stop(); };
     }
