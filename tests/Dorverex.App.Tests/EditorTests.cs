@@ -97,6 +97,41 @@ public class EditorTests
     }
 
     [AvaloniaFact]
+    public void A_selected_step_keeps_its_number_when_moved_and_takes_a_typed_one()
+    {
+        var (w, vm, _) = OpenCapture();
+        w.KeyPress(Key.N, RawInputModifiers.None, PhysicalKey.N, null);
+        Drag(w, new Pt(100, 100), new Pt(100, 100));
+        w.KeyPress(Key.V, RawInputModifiers.None, PhysicalKey.V, null);
+        Drag(w, new Pt(100, 100), new Pt(100, 100));
+
+        w.KeyPress(Key.Right, RawInputModifiers.None, PhysicalKey.ArrowRight, null);
+
+        var step = Assert.IsType<StepAnnotation>(Assert.Single(vm.Document!.Annotations));
+        Assert.Equal((1, new Pt(101, 100)), (step.Number, step.Center));
+        vm.StepNumber = 5;
+        Assert.Equal(5, Assert.IsType<StepAnnotation>(vm.Document!.Annotations[0]).Number);
+    }
+
+    [AvaloniaFact]
+    public void Opening_another_capture_keeps_the_text_being_typed_in_the_one_left()
+    {
+        var (w, vm, path) = OpenCapture();
+        var other = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(path)!, "other.png");
+        File.Copy(path, other);
+        vm.RefreshRecent();
+        vm.SetToolCommand.Execute("Text");
+        Drag(w, new Pt(60, 60), new Pt(60, 60));
+        w.KeyTextInput("Note");
+
+        vm.OpenRecentCommand.Execute(vm.Recent.First(r => r.Path == other));
+
+        Assert.Equal(other, vm.ImagePath);
+        var (doc, _) = DocumentJson.Deserialize(File.ReadAllText(CaptureStore.SidecarFor(path)));
+        Assert.Equal("Note", Assert.IsType<TextAnnotation>(Assert.Single(doc.Annotations)).Text);
+    }
+
+    [AvaloniaFact]
     public void Text_is_typed_into_a_new_box_and_a_double_click_edits_it_again()
     {
         var (w, vm, _) = OpenCapture();
@@ -159,10 +194,7 @@ public class EditorTests
         var (w, vm, path) = OpenCapture();
         vm.SetToolCommand.Execute("Arrow");
         Drag(w, new Pt(20, 20), new Pt(120, 90));
-        // The sidecar is written 700 ms after the last edit; the loop runs until then.
-        var frame = new DispatcherFrame();
-        DispatcherTimer.RunOnce(() => frame.Continue = false, TimeSpan.FromMilliseconds(900));
-        Dispatcher.UIThread.PushFrame(frame);
+        // Closed at once, before the 700 ms autosave: the close writes the sidecar.
         w.Close();
 
         var again = new EditorWindow();

@@ -1,6 +1,13 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Dorverex.App.Services;
 using Dorverex.App.ViewModels;
+using Dorverex.App.Views;
 
 namespace Dorverex.App.Tests;
 
@@ -26,5 +33,29 @@ public class MainWindowViewModelTests
         // Saved to the data folder, so a restart reads the same choices back.
         var saved = Dorverex.Core.Settings.SettingsStore.Load(Path.Combine(AppPaths.DataFolder, "settings.json"), new());
         Assert.Equal(("window", 5), (saved.Mode, saved.DelaySeconds));
+    }
+
+    [AvaloniaFact]
+    public void A_click_on_the_chosen_mode_keeps_it_checked_and_a_language_switch_keeps_the_delay()
+    {
+        TestApp.FreshCaptureFolder();
+        AppServices.Update(s => s with { Mode = "region", DelaySeconds = 0, Language = "en" });
+        var w = new CaptureWindow();
+        w.Show();
+        Dispatcher.UIThread.RunJobs();
+        var region = w.GetVisualDescendants().OfType<RadioButton>().First(b => b.Classes.Contains("mode"));
+        var delay = w.GetVisualDescendants().OfType<ComboBox>().First();
+
+        var at = region.TranslatePoint(new Point(region.Bounds.Width / 2, region.Bounds.Height / 2), w)!.Value;
+        w.MouseDown(at, MouseButton.Left);
+        w.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(region.IsChecked);
+
+        AppServices.Update(s => s with { Language = "hu" });
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(Dorverex.Core.I18n.Loc.T("common.off"), delay.SelectedItem);
+        w.Close();
+        AppServices.Update(s => s with { Language = "en" });
     }
 }

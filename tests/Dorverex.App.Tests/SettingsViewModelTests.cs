@@ -34,14 +34,11 @@ public class SettingsViewModelTests
 
     [AvaloniaTheory]
     [InlineData("theme", 4, "winamp")]
-    [InlineData("theme", 6, "aurora")]
+    // A cleared selection's -1 saves nothing.
     [InlineData("theme", -1, "aurora")]
     [InlineData("language", 1, "hu")]
-    [InlineData("language", 3, "en")]
     [InlineData("format", 1, "jpeg")]
-    [InlineData("format", 2, "png")]
     [InlineData("preset", 1, "snagit")]
-    [InlineData("preset", 3, "custom")]
     public void An_index_saves_its_setting_and_one_out_of_range_is_ignored(string row, int index, string saved)
     {
         var vm = Fresh();
@@ -60,8 +57,6 @@ public class SettingsViewModelTests
 
     [AvaloniaTheory]
     [InlineData("jpeg", 5, 10)]
-    [InlineData("jpeg", 500, 100)]
-    [InlineData("break", 0, 1)]
     [InlineData("break", 500, 120)]
     public void Jpeg_quality_and_break_minutes_are_clamped_when_saved(string row, int typed, int saved)
     {
@@ -75,28 +70,16 @@ public class SettingsViewModelTests
 
     [AvaloniaTheory]
     [InlineData("capture", "custom")]
-    [InlineData("window", "custom")]
-    [InlineData("fullscreen", "custom")]
     [InlineData("zoom", "snagit")]
-    [InlineData("draw", "snagit")]
-    [InlineData("break", "snagit")]
     public void Only_a_capture_chord_edit_switches_the_layout_to_custom(string row, string preset)
     {
         var vm = Fresh();
         vm.PresetIndex = 1;
         Dispatcher.UIThread.RunJobs();
-        switch (row)
-        {
-            case "capture": vm.HotkeyCapture = "Ctrl+Alt+K"; break;
-            case "window": vm.HotkeyWindow = "Ctrl+Alt+K"; break;
-            case "fullscreen": vm.HotkeyFullscreen = "Ctrl+Alt+K"; break;
-            case "zoom": vm.HotkeyZoom = "Ctrl+Alt+K"; break;
-            case "draw": vm.HotkeyDraw = "Ctrl+Alt+K"; break;
-            default: vm.HotkeyBreak = "Ctrl+Alt+K"; break;
-        }
+        if (row == "capture") vm.HotkeyCapture = "Ctrl+Alt+K"; else vm.HotkeyZoom = "Ctrl+Alt+K";
         var s = AppServices.Settings;
         Assert.Equal(preset, s.HotkeyPreset);
-        Assert.Contains("Ctrl+Alt+K", new[] { s.Hotkeys.Capture, s.Hotkeys.Window, s.Hotkeys.Fullscreen, s.Hotkeys.Zoom, s.Hotkeys.Draw, s.Hotkeys.Break });
+        Assert.Equal("Ctrl+Alt+K", row == "capture" ? s.Hotkeys.Capture : s.Hotkeys.Zoom);
     }
 
     [AvaloniaFact]

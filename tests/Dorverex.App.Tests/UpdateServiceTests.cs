@@ -86,6 +86,12 @@ public class UpdateServiceTests
         Assert.False(File.Exists(Path.Combine(WorkFolder, "snap.zip")));
         Assert.False(Directory.Exists(Path.Combine(WorkFolder, "staging")));
         Assert.False(updates.IsReady);
+
+        // A later check that finds nothing newer leaves no banner with the old error.
+        var manifest = Path.Combine(_dir, "releases.json");
+        File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("99.0.0", "0.0.1"));
+        await updates.CheckAsync(manual: true);
+        Assert.False(updates.ShowBanner);
     }
 
     [AvaloniaFact]

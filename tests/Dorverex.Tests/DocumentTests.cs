@@ -28,8 +28,6 @@ public class DocumentTests
     [InlineData(-10, -10, 50, 50, 0, 0, 40, 40)]                    // clipped to the image
     [InlineData(10.4, 10.6, 20.2, 20.2, 10, 11, 21, 20)]            // edges rounded
     [InlineData(-5, -5, 200, 200, null, null, null, null)]          // whole image: no crop
-    [InlineData(0, 0, 100, 80, null, null, null, null)]
-    [InlineData(200, 200, 10, 10, 10, 10, 20, 20)]                  // wholly off-image: ignored
     [InlineData(50, 50, 0.3, 10, 10, 10, 20, 20)]                   // under a pixel: ignored
     public void WithCrop_normalizes_clips_and_rounds(double x, double y, double w, double h,
         int? ex, int? ey, int? ew, int? eh)

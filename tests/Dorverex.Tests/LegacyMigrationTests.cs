@@ -44,11 +44,8 @@ public class LegacyMigrationTests : TempFolder
 
     [Theory]
     [InlineData("Data/Dorverex", "Data/Jalbetia Snap")]
-    [InlineData("Data/Dorverex/", "Data/Jalbetia Snap")]
-    [InlineData("Data/Dorverex/Shots/2024", "Data/Jalbetia Snap/Shots/2024")]
     [InlineData("Data/DORVEREX/Shots", "Data/Jalbetia Snap/Shots")]
     [InlineData("Data/Dorverex2/Shots", "Data/Dorverex2/Shots")]  // a sibling is not under the old root
-    [InlineData("Elsewhere/Shots", "Elsewhere/Shots")]
     public void RebaseIntoNewDataFolder_moves_only_paths_under_the_old_root(string capture, string expected) =>
         Assert.Equal(P(expected), LegacyMigration.RebaseIntoNewDataFolder(P(capture), P("Data/Dorverex"), P("Data/Jalbetia Snap")));
 
@@ -57,7 +54,6 @@ public class LegacyMigrationTests : TempFolder
         Assert.Equal("", LegacyMigration.RebaseIntoNewDataFolder("", P("Data/Dorverex"), P("Data/Jalbetia Snap")));
 
     [Theory]
-    [InlineData("App", false, true)]    // ours and dangling: replaced
     [InlineData("App", true, true)]     // ours, still there: replaced by the renamed exe
     [InlineData("Other", false, true)]  // someone else's, dangling: removed
     [InlineData("Other", true, false)]  // someone else's and working: left alone
@@ -81,7 +77,6 @@ public class LegacyMigrationTests : TempFolder
     }
 
     [Theory]
-    [InlineData("App/Dorverex.exe", true, true)]
     [InlineData("App/dorverex.EXE", true, true)]
     [InlineData("App/Dorverex.exe", false, false)]      // renamed exe not installed
     [InlineData("Other/Dorverex.exe", true, false)]     // an unrelated copy

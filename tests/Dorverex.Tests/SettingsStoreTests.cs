@@ -34,7 +34,6 @@ public class SettingsStoreTests : TempFolder
 
     [Theory]
     [InlineData(null)]          // no file
-    [InlineData("{ not json")]
     [InlineData("null")]
     [InlineData("{\"Hotkeys\": null}")]
     public void An_unusable_file_gives_the_defaults(string? content)

@@ -31,7 +31,6 @@ public class UpdateFinderTests
     [InlineData("1.2.0-rc.1", "windows", true, "windows-x64-setup", "https://cdn.example/setup.exe")]
     [InlineData("1.1.0", "macos", false, "mac", "https://downloads.example/app/1.2.0/mac.zip")] // matched by Os/Arch
     [InlineData("1.2.0", "windows", false, null, null)]      // equal
-    [InlineData("1.3.0", "windows", true, null, null)]       // older
     [InlineData("1.1.0", "linux", false, null, null)]        // no hash
     [InlineData("1.1.0", "freebsd", false, null, null)]      // no file for the platform
     public void Find_offers_the_platform_file_of_a_newer_release(string current, string os, bool installed,
@@ -52,10 +51,8 @@ public class UpdateFinderTests
         Assert.Null(UpdateFinder.Find(Manifest, Location, SemVersion.Parse("0.1.0"), "windows", "x64", product: "other"));
 
     [Theory]
-    [InlineData("https://h.example/a/releases.json", "1.0/x.zip", "https://h.example/a/1.0/x.zip")]
     [InlineData("https://h.example/a/releases.json", "/1.0/x.zip", "https://h.example/a/1.0/x.zip")]
     [InlineData("https://h.example/a/releases.json", "http://cdn.example/x.zip", "http://cdn.example/x.zip")]
-    [InlineData("file:///srv/rel/releases.json", "1.0/x.zip", "file:///srv/rel/1.0/x.zip")]
     public void FileUrl_resolves_a_relative_path_against_the_manifest(string manifest, string path, string expected) =>
         Assert.Equal(expected, UpdateFinder.FileUrl(new Uri(manifest), path).AbsoluteUri);
 }

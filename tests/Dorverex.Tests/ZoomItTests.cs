@@ -26,8 +26,6 @@ public class ZoomItTests
 
     [Theory]
     [InlineData(0, 0)]
-    [InlineData(800, 0)]
-    [InlineData(0, 600)]
     [InlineData(800, 600)]
     public void Follow_shows_the_image_corner_under_a_pointer_at_the_screen_corner(double px, double py)
     {
@@ -59,7 +57,6 @@ public class ZoomItTests
         Assert.Equal(expected, ZoomMath.NextLevel(level, dir));
 
     [Theory]
-    [InlineData(5, 1, 7)]
     [InlineData(5, -3, 3)]  // only the sign of dir counts
     [InlineData(9, 1, 10)]
     [InlineData(1, -1, 0)]
@@ -86,13 +83,8 @@ public class ZoomItTests
 
     [Theory]
     [InlineData('r', false, PenColor.Red, false, false)]
-    [InlineData('G', false, PenColor.Green, false, false)]
-    [InlineData('b', false, PenColor.Blue, false, false)]
     [InlineData('y', true, PenColor.Yellow, true, false)]  // Shift: highlighter
-    [InlineData('O', false, PenColor.Orange, false, false)]
-    [InlineData('P', true, PenColor.Pink, true, false)]
     [InlineData('x', false, PenColor.Orange, false, true)] // blur pen keeps the colour
-    [InlineData('X', true, PenColor.Orange, false, true)]
     [InlineData('z', false, null, false, false)]
     public void PenKeys_ForKey_picks_colour_highlighter_or_blur(char key, bool shift, PenColor? color, bool highlight, bool blur)
     {

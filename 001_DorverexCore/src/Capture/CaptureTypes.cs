@@ -47,10 +47,10 @@ public sealed record Hotkey(HotkeyModifiers Modifiers, string Key)
             if (part.Length == 0 || key is not null) return null;
             HotkeyModifiers? mod = part.ToLowerInvariant() switch
             {
-                "ctrl" or "control" or "cmd" or "command" => HotkeyModifiers.Ctrl,
+                "ctrl" => HotkeyModifiers.Ctrl,
                 "shift" => HotkeyModifiers.Shift,
-                "alt" or "option" => HotkeyModifiers.Alt,
-                "win" or "super" or "meta" => HotkeyModifiers.Win,
+                "alt" => HotkeyModifiers.Alt,
+                "win" => HotkeyModifiers.Win,
                 _ => null,
             };
             if (mod is { } m) mods |= m;

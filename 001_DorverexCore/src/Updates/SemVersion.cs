@@ -7,7 +7,7 @@ namespace Dorverex.Core.Updates;
 /// A semantic version, <c>major.minor.patch[-prerelease][+build]</c>, ordered by semver
 /// precedence: a pre-release sorts below its release, build metadata is ignored.
 /// </summary>
-public sealed class SemVersion : IComparable<SemVersion>, IEquatable<SemVersion>
+public sealed class SemVersion : IEquatable<SemVersion>
 {
     private SemVersion(int major, int minor, int patch, string preRelease, string build)
     {
@@ -81,12 +81,8 @@ public sealed class SemVersion : IComparable<SemVersion>, IEquatable<SemVersion>
     public override bool Equals(object? obj) => Equals(obj as SemVersion);
     public override int GetHashCode() => HashCode.Combine(Major, Minor, Patch, PreRelease);
 
-    public static bool operator ==(SemVersion? a, SemVersion? b) => a is null ? b is null : a.Equals(b);
-    public static bool operator !=(SemVersion? a, SemVersion? b) => !(a == b);
     public static bool operator <(SemVersion a, SemVersion b) => a.CompareTo(b) < 0;
     public static bool operator >(SemVersion a, SemVersion b) => a.CompareTo(b) > 0;
-    public static bool operator <=(SemVersion a, SemVersion b) => a.CompareTo(b) <= 0;
-    public static bool operator >=(SemVersion a, SemVersion b) => a.CompareTo(b) >= 0;
 
     public override string ToString() =>
         $"{Major}.{Minor}.{Patch}" + (PreRelease.Length > 0 ? "-" + PreRelease : "") + (Build.Length > 0 ? "+" + Build : "");

@@ -130,12 +130,12 @@ public sealed partial class UpdateService : ObservableObject
             var offer = UpdateFinder.Find(manifest, ManifestUri, current, os, arch, installed: InstallState.IsInstalled);
             // A download in hand stays the offer until it is installed or dropped.
             var idle = !IsDownloading && !IsReady && !_installing;
-            if (idle) Offer = offer;
+            // A fresh answer replaces what the last attempt left in the banner.
+            if (idle) (Offer, BannerError) = (offer, "");
             if (offer is not null)
             {
                 SetCheckStatus(BannerTitle);
-                // A fresh offer replaces what the last attempt left in the banner.
-                if (idle) (BannerStatus, BannerError) = (BannerTitle, "");
+                if (idle) BannerStatus = BannerTitle;
             }
             else if (UpdateFinder.NewerRelease(manifest, current) is { } newer)
                 SetCheckStatus(Loc.F("update.noBuild", ("v", newer.Version), ("platform", $"{os}-{arch}")));

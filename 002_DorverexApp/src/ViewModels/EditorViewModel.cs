@@ -132,6 +132,8 @@ public sealed partial class EditorViewModel : ObservableObject
 
     public void Open(string imagePath)
     {
+        // The capture being left keeps its edits.
+        CommitPending();
         try
         {
             var pixels = ImageCodec.Load(imagePath);
@@ -194,8 +196,9 @@ public sealed partial class EditorViewModel : ObservableObject
     {
         if (_history == null) return;
         _history.Push(doc);
-        // Keeps the next step number in step with the document after adds, deletes and duplicates.
-        StepNumber = doc.NextStepNumber;
+        // Keeps the next step number in step with the document after adds, deletes and duplicates;
+        // while a step is selected the number is that step's own, which a change would renumber.
+        if (Selected is not StepAnnotation) StepNumber = doc.NextStepNumber;
         OnPropertyChanged(nameof(Document));
         OnPropertyChanged(nameof(Selected));
         Invalidate();

@@ -30,12 +30,18 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private static AppSettings S => AppServices.Settings;
     private static UpdateService U => AppServices.Updates;
 
+    private bool _relabeling;
+
     /// <summary>Re-reads every derived value.</summary>
     private void Refresh()
     {
-        OnPropertyChanged(new PropertyChangedEventArgs(string.Empty));
-        // New delay labels reset the combo box's selection; the index is read again after them.
+        // New delay labels reset the combo box's selection, and a binding passes on only a changed
+        // value: the selection is cleared before the labels change, so the index read after selects.
+        _relabeling = true;
         OnPropertyChanged(nameof(DelayIndex));
+        OnPropertyChanged(nameof(DelayLabels));
+        _relabeling = false;
+        OnPropertyChanged(new PropertyChangedEventArgs(string.Empty));
     }
 
     private static void Update(Func<AppSettings, AppSettings> change) => AppServices.Update(change);
@@ -55,7 +61,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     public int DelayIndex
     {
-        get => Math.Max(0, Array.IndexOf(Delays, S.DelaySeconds));
+        get => _relabeling ? -1 : Math.Max(0, Array.IndexOf(Delays, S.DelaySeconds));
         set { if (value >= 0 && value < Delays.Length) Update(s => s with { DelaySeconds = Delays[value] }); }
     }
 

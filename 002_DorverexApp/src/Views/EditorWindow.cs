@@ -41,7 +41,7 @@ public partial class EditorWindow : Window
         TextEditor.AddHandler(KeyDownEvent, OnTextEditorKeyDown, RoutingStrategies.Tunnel);
         KeyDown += OnWindowKeyDown;
         Opened += (_, _) => Canvas.Focus();
-        Closed += (_, _) => _vm.Close();
+        Closed += (_, _) => { _vm.CommitPending(); _vm.Close(); };
     }
 
     public EditorViewModel ViewModel => _vm;
