@@ -36,6 +36,26 @@ public class MainWindowViewModelTests
     }
 
     [AvaloniaFact]
+    public void A_skins_accent_gradient_runs_across_the_whole_control()
+    {
+        AppServices.Update(s => s with { Theme = "aurora" });
+        SkinManager.Apply(AppServices.Settings.Theme, systemDark: true);
+        var bar = new Border { Width = 200, Height = 10, Background = (Avalonia.Media.IBrush)Application.Current!.FindResource("SkinAccentGradientBrush")! };
+        var w = new Window { Width = 200, Height = 10, Content = bar };
+        w.Show();
+        using var png = new MemoryStream();
+        w.CaptureRenderedFrame()!.Save(png);
+        w.Close();
+
+        // Aurora's stops run #3BC77A, #3EC4B0, #B5E26A from the left edge to the right.
+        var img = ImageCodec.DecodePng(png.ToArray());
+        (int R, int G, int B) At(int x) => (img.Bgra[5 * img.Stride + x * 4 + 2], img.Bgra[5 * img.Stride + x * 4 + 1], img.Bgra[5 * img.Stride + x * 4]);
+        Assert.InRange(At(2).R, 0x3B, 0x45);
+        Assert.InRange(At(100).B, 0xA8, 0xB8);
+        Assert.InRange(At(197).R, 0xAB, 0xB5);
+    }
+
+    [AvaloniaFact]
     public void A_click_on_the_chosen_mode_keeps_it_checked_and_a_language_switch_keeps_the_delay()
     {
         TestApp.FreshCaptureFolder();

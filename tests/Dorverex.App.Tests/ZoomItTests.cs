@@ -35,17 +35,19 @@ public class ZoomItTests
         return new CapturedImage(W, H, px);
     }
 
-    /// <summary>The surface in a window, its keys wired as ZoomItWindow wires them.</summary>
-    private static Window Open(CapturedImage shot, ZoomItMode mode, Point pointer)
+    /// <summary>The surface in a window, its keys wired as ZoomItWindow wires them; started before
+    /// it has a window when <paramref name="startFirst"/>.</summary>
+    private static Window Open(CapturedImage shot, ZoomItMode mode, Point pointer, bool startFirst = false)
     {
         var surface = new ZoomItSurface(shot, W, H);
+        if (startFirst) surface.Start(mode, pointer);
         var window = new Window { Width = W, Height = H, Content = surface };
         window.AddHandler(InputElement.KeyDownEvent, (_, e) => surface.HandleKey(e), Avalonia.Interactivity.RoutingStrategies.Tunnel);
         window.KeyUp += (_, e) => surface.HandleKeyUp(e);
         window.TextInput += (_, e) => surface.HandleText(e.Text);
         window.Show();
         surface.Focus();
-        surface.Start(mode, pointer);
+        if (!startFirst) surface.Start(mode, pointer);
         Settle();
         return window;
     }
@@ -132,6 +134,16 @@ public class ZoomItTests
         shot = Save(window, folder);
         Assert.InRange(At(shot, 0, 0).R, 0, 1);
         Assert.InRange(At(shot, 200, 0).R, 132, 134);
+    }
+
+    [AvaloniaFact]
+    public void A_zoom_started_with_no_window_yet_ends_at_its_level()
+    {
+        var folder = TestApp.FreshCaptureFolder();
+        var window = Open(Ramp(), ZoomItMode.Zoom, new Point(120, 80), startFirst: true);
+        // Level 2 around the centre, as when started in its window.
+        var shot = Save(window, folder);
+        Assert.InRange(At(shot, 0, 80).R, 59, 61);
     }
 
     // The drag runs (40,40) → (40,120) → (160,120): freehand follows it, a line and an arrow join

@@ -44,6 +44,7 @@ public class HitTestTests
     [InlineData(Handle.E, 30, 99, false, 0, 0, 230, 100)]          // an edge handle moves one side only
     [InlineData(Handle.SE, -250, -150, false, -50, -50, 50, 50)]   // dragged past the opposite corner: flipped
     [InlineData(Handle.SE, -50, -10, true, 0, 0, 180, 90)]         // aspect 2:1 kept, the larger side wins
+    [InlineData(Handle.NW, 50, 10, true, 20, 10, 180, 90)]         // aspect kept, the far corner stays put
     [InlineData(Handle.SE, -200, -100, false, 0, 0, 2, 2)]         // collapsed: minimum size
     [InlineData(Handle.Move, 5, -5, false, 5, -5, 200, 100)]
     public void Drag_resizes_or_moves_the_box(Handle handle, double dx, double dy, bool keepAspect,

@@ -106,8 +106,10 @@ public static class HitTest
         {
             var ar = b.W / b.H; // base aspect
             // The larger of the two sizes wins: base 200x100 dragged to 150x90 becomes 180x90.
+            // West and north handles grow from the right and bottom edges, which stay put.
             var w = Math.Max(nb.W, nb.H * ar);
-            nb = new Box(nb.X, nb.Y, w, w / ar);
+            nb = new Box(handle is Handle.NW or Handle.SW or Handle.W ? nb.Right - w : nb.X,
+                handle is Handle.NW or Handle.NE or Handle.N ? nb.Bottom - w / ar : nb.Y, w, w / ar);
         }
         // Minimum size of 2 keeps a resized shape from collapsing to nothing.
         return original.WithBounds(nb.WithMinSize(2));

@@ -258,9 +258,10 @@ public sealed partial class ZoomItSurface : Control
         var top = TopLevel.GetTopLevel(this);
         if (top is null)
         {
-            // Without a top level no frame callback will come, so a far-future timestamp finishes
-            // any running animation at once and the view snaps to its target.
-            if (_animating) AnimStep(TimeSpan.FromDays(1));
+            // Without a top level no frame callback will come, so a timestamp a day past the start
+            // (zero if no frame has fixed one yet) finishes any running animation at once and the
+            // view snaps to its target.
+            if (_animating) AnimStep((_animStart ??= TimeSpan.Zero) + TimeSpan.FromDays(1));
             _view = _target;
             InvalidateVisual();
             return;

@@ -155,8 +155,8 @@ public static class SkinManager
         {
             LinearGradientBrush grad = new()
             {
-                StartPoint = new RelativePoint(0, 0, RelativeUnit.Absolute),
-                EndPoint = new RelativePoint(1, 0, RelativeUnit.Absolute),
+                StartPoint = new RelativePoint(0, 0, RelativeUnit.Relative),
+                EndPoint = new RelativePoint(1, 0, RelativeUnit.Relative),
             };
             for (int i = 0; i < g.Count; i++)
                 grad.GradientStops.Add(new GradientStop(Color.Parse(g[i]), i / (double)(g.Count - 1)));

@@ -419,14 +419,14 @@ internal static class SmokeTest
     {
         try
         {
-            // Captures the first screen only. Failures go to smoke.log, and the run continues.
+            // Captures the first screen only. Failures go to shot.log, and the run continues.
             var screen = AppServices.Platform.GetScreens()[0];
             var image = AppServices.Platform.CaptureRect(screen.BoundsPx, false);
             File.WriteAllBytes(Path.Combine(Dir, name + ".png"), ImageCodec.EncodePng(image));
         }
         catch (Exception exception)
         {
-            File.AppendAllText(Path.Combine(Dir, "smoke.log"), $"shot {name} failed: {exception.Message}\n");
+            File.AppendAllText(Path.Combine(Dir, "shot.log"), $"shot {name} failed: {exception.Message}\n");
         }
     }
 }

@@ -124,7 +124,7 @@ public sealed class TrayService : IDisposable
         {
             AppServices.ShowSettings();
             // Settings opens first so a manual check has somewhere to show its result.
-            AppServices.Updates.CheckAsync(manual: true);
+            updates?.CheckAsync(manual: true);
         }));
         menu.Add(Item(Loc.T("common.quit"), () => AppServices.Quit()));
         return menu;

@@ -249,7 +249,7 @@ internal sealed class RegionSurface : Control
         {
             case Drag.New:
                 // Normalize lets the drag go in any direction from the start point.
-                SetBox(new Rect(_dragStart, p).Normalize());
+                SetBox(new Rect(_dragStart, p).Normalize().Intersect(new Rect(Bounds.Size)));
                 break;
             case Drag.Move:
                 SetBox(_boxStart.Translate(p - _dragStart));
@@ -264,7 +264,7 @@ internal sealed class RegionSurface : Control
                 if (_handle.Contains('e')) right += d.X;
                 if (_handle.Contains('n')) y += d.Y;
                 if (_handle.Contains('s')) bottom += d.Y;
-                SetBox(new Rect(new Point(x, y), new Point(right, bottom)).Normalize());
+                SetBox(new Rect(new Point(x, y), new Point(right, bottom)).Normalize().Intersect(new Rect(Bounds.Size)));
                 break;
             default:
             {

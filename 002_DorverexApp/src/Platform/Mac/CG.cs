@@ -63,11 +63,15 @@ internal static class CG
     [DllImport(CoreGraphics)] public static extern uint CGMainDisplayID();
     [DllImport(CoreGraphics)] public static extern CGRect CGDisplayBounds(uint display);
     /// <summary>
-    /// Returns physical pixels, while CGDisplayBounds returns points; the ratio of the two gives
-    /// the backing scale.
+    /// Returns the width of the display mode, which in a scaled mode is its point width; the
+    /// mode's pixel width over CGDisplayBounds' points gives the backing scale.
     /// </summary>
     [DllImport(CoreGraphics)] public static extern nuint CGDisplayPixelsWide(uint display);
     [DllImport(CoreGraphics)] public static extern nuint CGDisplayPixelsHigh(uint display);
+    /// <summary>An owned mode, released with CGDisplayModeRelease (which takes null).</summary>
+    [DllImport(CoreGraphics)] public static extern nint CGDisplayCopyDisplayMode(uint display);
+    [DllImport(CoreGraphics)] public static extern nuint CGDisplayModeGetPixelWidth(nint mode);
+    [DllImport(CoreGraphics)] public static extern void CGDisplayModeRelease(nint mode);
     /// <summary>
     /// Every image-creating call here returns an owned reference that must be released with
     /// CGImageRelease.
@@ -157,6 +161,7 @@ internal static class CG
 
     [DllImport(Carbon)] public static extern nint GetApplicationEventTarget();
     [DllImport(Carbon)] public static extern int InstallEventHandler(nint target, EventHandlerProc handler, uint count, ref EventTypeSpec types, nint userData, out nint handlerRef);
+    [DllImport(Carbon)] public static extern int RemoveEventHandler(nint handlerRef);
     [DllImport(Carbon)] public static extern int RegisterEventHotKey(uint keyCode, uint modifiers, EventHotKeyID id, nint target, uint options, out nint hotKeyRef);
     [DllImport(Carbon)] public static extern int UnregisterEventHotKey(nint hotKeyRef);
     [DllImport(Carbon)] public static extern int GetEventParameter(nint evt, uint name, uint type, nint outType, uint size, nint outSize, out EventHotKeyID data);

@@ -35,11 +35,14 @@ internal sealed class MacCapture : ICapturePlatform
         for (int i = 0; i < (int)count; i++)
         {
             var bounds = CG.CGDisplayBounds(ids[i]);      // points, top-left-origin-of-primary
-            // For example, a 2880-pixel-wide panel reported as 1440 points wide gives a scale of
-            // 2.0. A zero width falls back to 1.0 to avoid dividing by zero.
-            double scale = bounds.Size.Width > 0
-                ? CG.CGDisplayPixelsWide(ids[i]) / bounds.Size.Width
+            // The current mode's pixel width over the point width: for example, a 2880-pixel-wide
+            // panel reported as 1440 points wide gives a scale of 2.0. A zero width or no mode
+            // falls back to 1.0 to avoid dividing by zero.
+            nint mode = CG.CGDisplayCopyDisplayMode(ids[i]);
+            double scale = bounds.Size.Width > 0 && mode != nint.Zero
+                ? CG.CGDisplayModeGetPixelWidth(mode) / bounds.Size.Width
                 : 1.0;
+            CG.CGDisplayModeRelease(mode);
 
             // BoundsPx holds point values from CGDisplayBounds, so the coordinates are in points,
             // not pixels.

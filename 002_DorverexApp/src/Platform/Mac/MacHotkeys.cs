@@ -92,7 +92,11 @@ internal sealed class MacHotkeys : IHotkeyService, IDisposable
             Unregister(id);
     }
 
-    public void Dispose() => UnregisterAll();
+    public void Dispose()
+    {
+        UnregisterAll();
+        CG.RemoveEventHandler(_handlerRef);
+    }
 
     internal static uint KeyCode(string key)
     {
