@@ -41,6 +41,25 @@ public class CaptureTests
     }
 
     [AvaloniaFact]
+    public void A_box_drawn_to_the_right_edge_can_still_be_nudged()
+    {
+        var screen = new ScreenInfo(0, "test", new Box(0, 0, 400, 300), 1, true);
+        var session = new RegionSession(false, []);
+        var overlay = new RegionSelectWindow(session, screen, new CapturedImage(400, 300, new byte[400 * 300 * 4]));
+        overlay.Show();
+
+        overlay.MouseDown(new Point(300, 100), MouseButton.Left);
+        overlay.MouseMove(new Point(400, 200));
+        overlay.MouseUp(new Point(400, 200), MouseButton.Left);
+        // The action bar is placed again for the moved box.
+        overlay.KeyPress(Key.Left, RawInputModifiers.None);
+        overlay.KeyPress(Key.Enter, RawInputModifiers.None);
+
+        Assert.Equal("(299, 100, 100x100)", session.Task.Result?.RegionPx?.ToString());
+        overlay.Close();
+    }
+
+    [AvaloniaFact]
     public async Task FinishAsync_saves_the_png_and_the_document_beside_it()
     {
         var folder = TestApp.FreshCaptureFolder();

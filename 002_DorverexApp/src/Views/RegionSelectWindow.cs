@@ -103,9 +103,10 @@ public sealed class RegionSelectWindow : Window
         if (box is null || _surface.Dragging) { _actions.IsVisible = false; return; }
         _actions.IsVisible = true;
         // Measured before layout runs, so DesiredSize is valid in this same call; an infinite size
-        // gives the bar its natural width and height.
+        // gives the bar its natural width and height. DesiredSize includes the margin of the last
+        // placement, which is taken off again.
         _actions.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-        double w = _actions.DesiredSize.Width, h = _actions.DesiredSize.Height;
+        double w = _actions.DesiredSize.Width - _actions.Margin.Left, h = _actions.DesiredSize.Height - _actions.Margin.Top;
         // Right-aligns the bar with the selection's right edge, kept 4 Dips inside the window.
         // Clamp throws if max < min, so the window must be at least w + 8 wide.
         double x = Math.Clamp(box.Value.Right - w, 4, Width - w - 4);
