@@ -1,13 +1,5 @@
 using Avalonia.Controls;
-using Avalonia.Input;
-using Avalonia.Media;
-using Avalonia.Platform;
-using Avalonia.Controls.Shapes;
 using Avalonia.Markup.Xaml;
-using Avalonia.Styling;
-using Dorverex.App.Services;
-using Dorverex.App.Platform.Windows;
-using Dorverex.Core.Geometry;
 
 namespace Dorverex.App.Views;
 
