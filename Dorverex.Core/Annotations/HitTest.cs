@@ -139,10 +139,10 @@ public static class HitTest
 
     private static bool OnEllipseEdge(Box b, Pt p, double t)
     {
-        bool outside = InsideEllipse(b.Inflate(t), p);
+        bool inOuter = InsideEllipse(b.Inflate(t), p);
         // When the ellipse is thinner than twice the band, the inner ellipse is skipped and the
         // whole interior counts as edge.
-        bool inside = b.W > 2 * t && b.H > 2 * t && InsideEllipse(b.Inflate(-t), p);
-        return outside && !inside;
+        bool inInner = b.W > 2 * t && b.H > 2 * t && InsideEllipse(b.Inflate(-t), p);
+        return inOuter && !inInner;
     }
 }
