@@ -27,7 +27,7 @@ public abstract record Annotation
     /// Each new instance gets a fresh Id; a record `with` copy keeps it unless WithNewId is used.
     /// </summary>
     public Guid Id { get; init; } = Guid.NewGuid();
-    public string Color { get; init; } = "#FF3B30";
+    public string Color { get; init; } = MarkColors.Red;
     public double Width { get; init; } = 4;
     public double Opacity { get; init; } = 1;
 

@@ -34,7 +34,7 @@ public sealed record CalloutAnnotation : Annotation
     public Pt Tail { get; init; }
     public string Text { get; init; } = "";
     public double FontSize { get; init; } = 20;
-    public string? Fill { get; init; } = "#FFFFFF";
+    public string? Fill { get; init; } = MarkColors.White;
     public string? TextColor { get; init; } = "#1B1B22";
 
     [JsonIgnore] public override Box Bounds => Box;
