@@ -1,6 +1,3 @@
-using System.Net.Http.Headers;
-using System.Text.Json;
-
 namespace Dorverex.Core.Updates;
 
 /// <summary>How the running copy was installed.</summary>
