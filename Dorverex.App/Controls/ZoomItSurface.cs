@@ -17,7 +17,6 @@ using Dorverex.Core.Geometry;
 using Dorverex.Core.I18n;
 using Dorverex.Core.Skins;
 using Dorverex.Core.ZoomIt;
-using CAP = Dorverex.Core.Annotations;
 
 namespace Dorverex.App.Controls;
 
@@ -62,7 +61,7 @@ public sealed partial class ZoomItSurface : Control
     private double _width = 5;       // image px (main width, pre 2.5x boost)
     private double _fontSize = 36;   // image px, stored full
     private TextAnnotation? _typing;
-    private CAP.TextAlign _align = CAP.TextAlign.Left;
+    private TextAlign _align = TextAlign.Left;
     private string? _board;
     private bool _tabDown;
     private Pt _pointer;
@@ -185,7 +184,7 @@ public sealed partial class ZoomItSurface : Control
                 // identity.
                 if (!_zoomed) _view = _target = ZoomView.Identity;
                 SetMode(UiMode.Draw);
-                StartTyping(CAP.TextAlign.Left);
+                StartTyping(TextAlign.Left);
                 break;
         }
         UpdateCursor();
@@ -400,7 +399,7 @@ public sealed partial class ZoomItSurface : Control
                 }
                 break;
             case Key.T:
-                StartTyping(shift ? CAP.TextAlign.Right : CAP.TextAlign.Left);
+                StartTyping(shift ? TextAlign.Right : TextAlign.Left);
                 return;
         }
 
@@ -480,13 +479,13 @@ public sealed partial class ZoomItSurface : Control
         InvalidateVisual();
     }
 
-    private void StartTyping(CAP.TextAlign align)
+    private void StartTyping(TextAlign align)
     {
         CommitText();
         _align = align;
         var img = ZoomMath.ToImage(Space, _pointer);
         var size = _fontSize * _k / Space.Level; // always click at the same apparent size
-        var box = align == CAP.TextAlign.Left
+        var box = align == TextAlign.Left
             ? new Box(img.X, img.Y, Math.Max(40, ImgW - img.X), size * 1.25)
             : new Box(0, img.Y, Math.Max(40, img.X), size * 1.25);
         _typing = new TextAnnotation
@@ -769,10 +768,10 @@ public sealed partial class ZoomItSurface : Control
     private static void DrawCaret(DrawingContext ctx, TextAnnotation t)
     {
         var lines = t.Text.Split('\n');
-        var lastWidth = AnnotationRenderer.Format(lines[^1], t.FontSize, true, Brushes.White, 0, CAP.TextAlign.Left).WidthIncludingTrailingWhitespace;
-        var lineH = AnnotationRenderer.Format("Ag", t.FontSize, true, Brushes.White, 0, CAP.TextAlign.Left).Height;
+        var lastWidth = AnnotationRenderer.Format(lines[^1], t.FontSize, true, Brushes.White, 0, TextAlign.Left).WidthIncludingTrailingWhitespace;
+        var lineH = AnnotationRenderer.Format("Ag", t.FontSize, true, Brushes.White, 0, TextAlign.Left).Height;
         // Right-aligned text puts the caret just left of the box edge, one caret width in.
-        var x = t.Align == CAP.TextAlign.Left ? t.Box.X + lastWidth : t.Box.Right - lastWidth - Math.Max(2, t.FontSize / 16);
+        var x = t.Align == TextAlign.Left ? t.Box.X + lastWidth : t.Box.Right - lastWidth - Math.Max(2, t.FontSize / 16);
         var y = t.Box.Y + (lines.Length - 1) * lineH;
         ctx.FillRectangle(AnnotationRenderer.BrushFor(t.Color),
             new Rect(x, y, Math.Max(2, t.FontSize / 16), lineH));
