@@ -520,8 +520,8 @@ public sealed partial class ZoomItSurface : Control
         Focus();
         var point = e.GetCurrentPoint(this);
         // Pointer positions are image pixels in screen space, before the zoom view is applied.
-        var logical = Canvas(point.Position);
-        _pointer = logical;
+        var screen = Canvas(point.Position);
+        _pointer = screen;
         if (point.Properties.IsRightButtonPressed)
         {
             RightClick();
@@ -548,7 +548,7 @@ public sealed partial class ZoomItSurface : Control
 
         var ctrl = e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta);
         var shape = PenKeys.ShapeFor(e.KeyModifiers.HasFlag(KeyModifiers.Shift), ctrl, _tabDown);
-        var start = ZoomMath.ToImage(Space, logical);
+        var start = ZoomMath.ToImage(Space, screen);
         _strokeStart = start;
         // Stroke width is divided by the zoom level so strokes look the same width on screen at
         // any zoom.
@@ -571,15 +571,15 @@ public sealed partial class ZoomItSurface : Control
     protected override void OnPointerMoved(PointerEventArgs e)
     {
         base.OnPointerMoved(e);
-        var logical = Canvas(e.GetPosition(this));
-        _pointer = logical;
+        var screen = Canvas(e.GetPosition(this));
+        _pointer = screen;
         _pointerVisible = true;
 
         // Every shape starts with zero size at the press point and grows from _strokeStart as the
         // pointer moves.
         if (_current is not null)
         {
-            var img = ZoomMath.ToImage(Space, logical);
+            var img = ZoomMath.ToImage(Space, screen);
             _current = _current switch
             {
                 PenAnnotation pen => pen with { Points = [.. pen.Points, img] },
@@ -595,7 +595,7 @@ public sealed partial class ZoomItSurface : Control
             // While the zoom animation runs it owns the target, so only the later pointer position
             // is picked up through _pointer.
             if (!_animating)
-                _target = ZoomMath.Follow(_target.Level, logical, _size);
+                _target = ZoomMath.Follow(_target.Level, screen, _size);
             RequestFrame();
             // RequestFrame repaints, so no separate invalidate is needed here.
             return; // draw follows the pointer
