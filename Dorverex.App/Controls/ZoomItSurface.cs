@@ -557,12 +557,12 @@ public sealed partial class ZoomItSurface : Control
         {
             StrokeShape.Line => _pen.Blur
                 ? new PenAnnotation { Points = [start, start], Blur = true, Width = width, Color = _pen.Hex }
-                : new LineAnnotation { A = start, B = start, Arrow = false, Width = width, Color = _pen.Hex, Opacity = _pen.Highlight ? 0.4 : 1 },
-            StrokeShape.Arrow => new LineAnnotation { A = start, B = start, Arrow = true, Width = width, Color = _pen.Hex, Opacity = _pen.Highlight ? 0.4 : 1 },
+                : new LineAnnotation { A = start, B = start, Arrow = false, Width = width, Color = _pen.Hex, Opacity = _pen.Highlight ? AnnotationRenderer.HighlighterAlpha : 1 },
+            StrokeShape.Arrow => new LineAnnotation { A = start, B = start, Arrow = true, Width = width, Color = _pen.Hex, Opacity = _pen.Highlight ? AnnotationRenderer.HighlighterAlpha : 1 },
             StrokeShape.Rect => _pen.Blur
                 ? new BlurAnnotation { Box = new Box(start.X, start.Y, 0, 0), Style = BlurStyle.Pixelate, Strength = 12, Width = 0 }
-                : new RectAnnotation { Box = new Box(start.X, start.Y, 0, 0), CornerRadius = 0, Width = width, Color = _pen.Hex, Fill = _pen.Highlight ? _pen.Hex : null, Opacity = _pen.Highlight ? 0.4 : 1 },
-            StrokeShape.Ellipse => new EllipseAnnotation { Box = new Box(start.X, start.Y, 0, 0), Width = width, Color = _pen.Hex, Fill = _pen.Highlight ? _pen.Hex : null, Opacity = _pen.Highlight ? 0.4 : 1 },
+                : new RectAnnotation { Box = new Box(start.X, start.Y, 0, 0), CornerRadius = 0, Width = width, Color = _pen.Hex, Fill = _pen.Highlight ? _pen.Hex : null, Opacity = _pen.Highlight ? AnnotationRenderer.HighlighterAlpha : 1 },
+            StrokeShape.Ellipse => new EllipseAnnotation { Box = new Box(start.X, start.Y, 0, 0), Width = width, Color = _pen.Hex, Fill = _pen.Highlight ? _pen.Hex : null, Opacity = _pen.Highlight ? AnnotationRenderer.HighlighterAlpha : 1 },
             _ => new PenAnnotation { Points = [start, start], Highlight = _pen.Highlight, Blur = _pen.Blur, Width = width, Color = _pen.Hex }
         };
         InvalidateVisual();
@@ -781,7 +781,7 @@ public sealed partial class ZoomItSurface : Control
     {
         // The ring radius is half the on-screen stroke width plus a 1.5 px margin, scaled to image
         // pixels; highlight pens show 2.5 times the width.
-        var main = (_pen.Highlight ? _width * 2.5 : _width) * _k / 2 + 1.5 * _k;
+        var main = (_pen.Highlight ? _width * AnnotationRenderer.HighlighterWidth : _width) * _k / 2 + 1.5 * _k;
         var c = new Point(_pointer.X, _pointer.Y);
         // ZoomIt indicator: white halo, then a ring in the pen colour.
         ctx.DrawEllipse(null, new Pen(new ImmutableSolidColorBrush(Colors.White, .9), 2 * _k), c, main + 1.5 * _k, main + 1.5 * _k);
