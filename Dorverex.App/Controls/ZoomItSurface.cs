@@ -552,7 +552,7 @@ public sealed partial class ZoomItSurface : Control
         _strokeStart = start;
         // Stroke width is divided by the zoom level so strokes look the same width on screen at
         // any zoom.
-        var width = (_pen.Highlight ? _width * 2.5 / 2.5 : _width) * _k / Space.Level;
+        var width = _width * _k / Space.Level;
         _current = shape switch
         {
             StrokeShape.Line => _pen.Blur
