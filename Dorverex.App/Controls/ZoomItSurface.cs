@@ -369,8 +369,7 @@ public sealed partial class ZoomItSurface : Control
             case Key.Up:
             case Key.Down:
             {
-                var up = e.Key == Key.Up;
-                var dir = up ? 1 : -1;
+                var dir = e.Key == Key.Up ? 1 : -1;
                 if (_mode == UiMode.Zoom) ZoomBy(dir);
                 else SetWidth(dir);
                 return;
