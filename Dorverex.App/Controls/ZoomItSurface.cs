@@ -802,7 +802,7 @@ public sealed partial class ZoomItSurface : Control
         var detail = new FormattedText(hint, System.Globalization.CultureInfo.CurrentUICulture,
             FlowDirection.LeftToRight, overlayFace, 12, new ImmutableSolidColorBrush(Colors.White, .75))
         { MaxTextWidth = Math.Max(200, Bounds.Width - 200) };
-        // The hint card is at most 40 DIPs narrower than the surface and 32 wider than its text.
+        // The hint card is at least 40 DIPs narrower than the surface and at most 32 wider than its text.
         var width = Math.Min(Bounds.Width - 40, Math.Max(header.Width, detail.Width) + 32);
         var height = header.Height + detail.Height + 18;
         var card = new Rect((Bounds.Width - width) / 2, Bounds.Height - height - 16, width, height);
