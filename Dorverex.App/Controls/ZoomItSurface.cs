@@ -17,7 +17,6 @@ using Dorverex.Core.Geometry;
 using Dorverex.Core.I18n;
 using Dorverex.Core.Skins;
 using Dorverex.Core.ZoomIt;
-using CAP = Dorverex.Core.Annotations;
 
 namespace Dorverex.App.Controls;
 
@@ -62,7 +61,7 @@ public sealed partial class ZoomItSurface : Control
     private double _width = 5;       // image px (main width, pre 2.5x boost)
     private double _fontSize = 36;   // image px, stored full
     private TextAnnotation? _typing;
-    private CAP.TextAlign _align = CAP.TextAlign.Left;
+    private TextAlign _align = TextAlign.Left;
     private string? _board;
     private bool _tabDown;
     private Pt _pointer;
@@ -185,7 +184,7 @@ public sealed partial class ZoomItSurface : Control
                 // identity.
                 if (!_zoomed) _view = _target = ZoomView.Identity;
                 SetMode(UiMode.Draw);
-                StartTyping(CAP.TextAlign.Left);
+                StartTyping(TextAlign.Left);
                 break;
         }
         UpdateCursor();
@@ -370,8 +369,7 @@ public sealed partial class ZoomItSurface : Control
             case Key.Up:
             case Key.Down:
             {
-                var up = e.Key == Key.Up;
-                var dir = up ? 1 : -1;
+                var dir = e.Key == Key.Up ? 1 : -1;
                 if (_mode == UiMode.Zoom) ZoomBy(dir);
                 else SetWidth(dir);
                 return;
@@ -400,7 +398,7 @@ public sealed partial class ZoomItSurface : Control
                 }
                 break;
             case Key.T:
-                StartTyping(shift ? CAP.TextAlign.Right : CAP.TextAlign.Left);
+                StartTyping(shift ? TextAlign.Right : TextAlign.Left);
                 return;
         }
 
@@ -480,13 +478,13 @@ public sealed partial class ZoomItSurface : Control
         InvalidateVisual();
     }
 
-    private void StartTyping(CAP.TextAlign align)
+    private void StartTyping(TextAlign align)
     {
         CommitText();
         _align = align;
         var img = ZoomMath.ToImage(Space, _pointer);
         var size = _fontSize * _k / Space.Level; // always click at the same apparent size
-        var box = align == CAP.TextAlign.Left
+        var box = align == TextAlign.Left
             ? new Box(img.X, img.Y, Math.Max(40, ImgW - img.X), size * 1.25)
             : new Box(0, img.Y, Math.Max(40, img.X), size * 1.25);
         _typing = new TextAnnotation
@@ -521,8 +519,8 @@ public sealed partial class ZoomItSurface : Control
         Focus();
         var point = e.GetCurrentPoint(this);
         // Pointer positions are image pixels in screen space, before the zoom view is applied.
-        var logical = Canvas(point.Position);
-        _pointer = logical;
+        var screen = Canvas(point.Position);
+        _pointer = screen;
         if (point.Properties.IsRightButtonPressed)
         {
             RightClick();
@@ -549,21 +547,21 @@ public sealed partial class ZoomItSurface : Control
 
         var ctrl = e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.KeyModifiers.HasFlag(KeyModifiers.Meta);
         var shape = PenKeys.ShapeFor(e.KeyModifiers.HasFlag(KeyModifiers.Shift), ctrl, _tabDown);
-        var start = ZoomMath.ToImage(Space, logical);
+        var start = ZoomMath.ToImage(Space, screen);
         _strokeStart = start;
         // Stroke width is divided by the zoom level so strokes look the same width on screen at
         // any zoom.
-        var width = (_pen.Highlight ? _width * 2.5 / 2.5 : _width) * _k / Space.Level;
+        var width = _width * _k / Space.Level;
         _current = shape switch
         {
             StrokeShape.Line => _pen.Blur
                 ? new PenAnnotation { Points = [start, start], Blur = true, Width = width, Color = _pen.Hex }
-                : new LineAnnotation { A = start, B = start, Arrow = false, Width = width, Color = _pen.Hex, Opacity = _pen.Highlight ? 0.4 : 1 },
-            StrokeShape.Arrow => new LineAnnotation { A = start, B = start, Arrow = true, Width = width, Color = _pen.Hex, Opacity = _pen.Highlight ? 0.4 : 1 },
+                : new LineAnnotation { A = start, B = start, Arrow = false, Width = width, Color = _pen.Hex, Opacity = _pen.Highlight ? AnnotationRenderer.HighlighterAlpha : 1 },
+            StrokeShape.Arrow => new LineAnnotation { A = start, B = start, Arrow = true, Width = width, Color = _pen.Hex, Opacity = _pen.Highlight ? AnnotationRenderer.HighlighterAlpha : 1 },
             StrokeShape.Rect => _pen.Blur
                 ? new BlurAnnotation { Box = new Box(start.X, start.Y, 0, 0), Style = BlurStyle.Pixelate, Strength = 12, Width = 0 }
-                : new RectAnnotation { Box = new Box(start.X, start.Y, 0, 0), CornerRadius = 0, Width = width, Color = _pen.Hex, Fill = _pen.Highlight ? _pen.Hex : null, Opacity = _pen.Highlight ? 0.4 : 1 },
-            StrokeShape.Ellipse => new EllipseAnnotation { Box = new Box(start.X, start.Y, 0, 0), Width = width, Color = _pen.Hex, Fill = _pen.Highlight ? _pen.Hex : null, Opacity = _pen.Highlight ? 0.4 : 1 },
+                : new RectAnnotation { Box = new Box(start.X, start.Y, 0, 0), CornerRadius = 0, Width = width, Color = _pen.Hex, Fill = _pen.Highlight ? _pen.Hex : null, Opacity = _pen.Highlight ? AnnotationRenderer.HighlighterAlpha : 1 },
+            StrokeShape.Ellipse => new EllipseAnnotation { Box = new Box(start.X, start.Y, 0, 0), Width = width, Color = _pen.Hex, Fill = _pen.Highlight ? _pen.Hex : null, Opacity = _pen.Highlight ? AnnotationRenderer.HighlighterAlpha : 1 },
             _ => new PenAnnotation { Points = [start, start], Highlight = _pen.Highlight, Blur = _pen.Blur, Width = width, Color = _pen.Hex }
         };
         InvalidateVisual();
@@ -572,15 +570,15 @@ public sealed partial class ZoomItSurface : Control
     protected override void OnPointerMoved(PointerEventArgs e)
     {
         base.OnPointerMoved(e);
-        var logical = Canvas(e.GetPosition(this));
-        _pointer = logical;
+        var screen = Canvas(e.GetPosition(this));
+        _pointer = screen;
         _pointerVisible = true;
 
         // Every shape starts with zero size at the press point and grows from _strokeStart as the
         // pointer moves.
         if (_current is not null)
         {
-            var img = ZoomMath.ToImage(Space, logical);
+            var img = ZoomMath.ToImage(Space, screen);
             _current = _current switch
             {
                 PenAnnotation pen => pen with { Points = [.. pen.Points, img] },
@@ -596,7 +594,7 @@ public sealed partial class ZoomItSurface : Control
             // While the zoom animation runs it owns the target, so only the later pointer position
             // is picked up through _pointer.
             if (!_animating)
-                _target = ZoomMath.Follow(_target.Level, logical, _size);
+                _target = ZoomMath.Follow(_target.Level, screen, _size);
             RequestFrame();
             // RequestFrame repaints, so no separate invalidate is needed here.
             return; // draw follows the pointer
@@ -769,10 +767,10 @@ public sealed partial class ZoomItSurface : Control
     private static void DrawCaret(DrawingContext ctx, TextAnnotation t)
     {
         var lines = t.Text.Split('\n');
-        var lastWidth = AnnotationRenderer.Format(lines[^1], t.FontSize, true, Brushes.White, 0, CAP.TextAlign.Left).WidthIncludingTrailingWhitespace;
-        var lineH = AnnotationRenderer.Format("Ag", t.FontSize, true, Brushes.White, 0, CAP.TextAlign.Left).Height;
+        var lastWidth = AnnotationRenderer.Format(lines[^1], t.FontSize, true, Brushes.White, 0, TextAlign.Left).WidthIncludingTrailingWhitespace;
+        var lineH = AnnotationRenderer.Format("Ag", t.FontSize, true, Brushes.White, 0, TextAlign.Left).Height;
         // Right-aligned text puts the caret just left of the box edge, one caret width in.
-        var x = t.Align == CAP.TextAlign.Left ? t.Box.X + lastWidth : t.Box.Right - lastWidth - Math.Max(2, t.FontSize / 16);
+        var x = t.Align == TextAlign.Left ? t.Box.X + lastWidth : t.Box.Right - lastWidth - Math.Max(2, t.FontSize / 16);
         var y = t.Box.Y + (lines.Length - 1) * lineH;
         ctx.FillRectangle(AnnotationRenderer.BrushFor(t.Color),
             new Rect(x, y, Math.Max(2, t.FontSize / 16), lineH));
@@ -782,7 +780,7 @@ public sealed partial class ZoomItSurface : Control
     {
         // The ring radius is half the on-screen stroke width plus a 1.5 px margin, scaled to image
         // pixels; highlight pens show 2.5 times the width.
-        var main = (_pen.Highlight ? _width * 2.5 : _width) * _k / 2 + 1.5 * _k;
+        var main = (_pen.Highlight ? _width * AnnotationRenderer.HighlighterWidth : _width) * _k / 2 + 1.5 * _k;
         var c = new Point(_pointer.X, _pointer.Y);
         // ZoomIt indicator: white halo, then a ring in the pen colour.
         ctx.DrawEllipse(null, new Pen(new ImmutableSolidColorBrush(Colors.White, .9), 2 * _k), c, main + 1.5 * _k, main + 1.5 * _k);
@@ -804,7 +802,7 @@ public sealed partial class ZoomItSurface : Control
         var detail = new FormattedText(hint, System.Globalization.CultureInfo.CurrentUICulture,
             FlowDirection.LeftToRight, overlayFace, 12, new ImmutableSolidColorBrush(Colors.White, .75))
         { MaxTextWidth = Math.Max(200, Bounds.Width - 200) };
-        // The hint card is at most 40 DIPs narrower than the surface and 32 wider than its text.
+        // The hint card is at least 40 DIPs narrower than the surface and at most 32 wider than its text.
         var width = Math.Min(Bounds.Width - 40, Math.Max(header.Width, detail.Width) + 32);
         var height = header.Height + detail.Height + 18;
         var card = new Rect((Bounds.Width - width) / 2, Bounds.Height - height - 16, width, height);
