@@ -29,8 +29,8 @@ internal sealed class MacHotkeys : IHotkeyService, IDisposable
         _handler = OnEvent;
         var spec = new CG.EventTypeSpec
         {
-            EventClass = 0x6B657962, // 'keyb'
-            EventKind = 5 // hot key pressed
+            EventClass = CG.KEventClassKeyboard,
+            EventKind = CG.KEventHotKeyPressed
         };
         CG.InstallEventHandler(CG.GetApplicationEventTarget(), _handler, 1, ref spec, 0, out _handlerRef);
     }
@@ -39,7 +39,7 @@ internal sealed class MacHotkeys : IHotkeyService, IDisposable
     {
         // Only hot keys carrying this class's signature and a live id run a callback, posted to
         // the UI thread, and 0 is always returned.
-        if (CG.GetEventParameter(evt, 0x2D2D2D2D, 0x686B6964, 0, (uint)Marshal.SizeOf<CG.EventHotKeyID>(), 0, out var id) == 0
+        if (CG.GetEventParameter(evt, CG.KEventParamDirectObject, CG.TypeEventHotKeyID, 0, (uint)Marshal.SizeOf<CG.EventHotKeyID>(), 0, out var id) == 0
             && id.Signature == Signature && _callbacks.TryGetValue(id.Id, out var cb))
             Dispatcher.UIThread.Post(cb);
         return 0;
@@ -57,10 +57,10 @@ internal sealed class MacHotkeys : IHotkeyService, IDisposable
         uint mods = 0;
         // The shared modifier names are remapped here, so Ctrl becomes command and Win becomes
         // control.
-        if (hotkey.Modifiers.HasFlag(HotkeyModifiers.Ctrl)) mods |= 0x100;  // cmd
-        if (hotkey.Modifiers.HasFlag(HotkeyModifiers.Shift)) mods |= 0x200; // shift
-        if (hotkey.Modifiers.HasFlag(HotkeyModifiers.Alt)) mods |= 0x800;   // option
-        if (hotkey.Modifiers.HasFlag(HotkeyModifiers.Win)) mods |= 0x1000;  // control
+        if (hotkey.Modifiers.HasFlag(HotkeyModifiers.Ctrl)) mods |= CG.CmdKey;
+        if (hotkey.Modifiers.HasFlag(HotkeyModifiers.Shift)) mods |= CG.ShiftKey;
+        if (hotkey.Modifiers.HasFlag(HotkeyModifiers.Alt)) mods |= CG.OptionKey;
+        if (hotkey.Modifiers.HasFlag(HotkeyModifiers.Win)) mods |= CG.ControlKey;
 
         // Ids are never reused, so an event for a hot key that was already removed finds no
         // callback.
