@@ -65,13 +65,13 @@ internal sealed class MacHotkeys : IHotkeyService, IDisposable
         // Ids are never reused, so an event for a hot key that was already removed finds no
         // callback.
         var hotkeyId = _nextId++;
-        var hotkeyRef = CG.RegisterEventHotKey(code, mods, new CG.EventHotKeyID { Signature = Signature, Id = hotkeyId },
-            CG.GetApplicationEventTarget(), 0, out var refOut);
+        var status = CG.RegisterEventHotKey(code, mods, new CG.EventHotKeyID { Signature = Signature, Id = hotkeyId },
+            CG.GetApplicationEventTarget(), 0, out var hotkeyRef);
         // A nonzero status means registration failed, and in that case nothing is recorded.
-        if (hotkeyRef != 0)
+        if (status != 0)
             return false;
 
-        _hotkeys[id] = (hotkeyId, refOut);
+        _hotkeys[id] = (hotkeyId, hotkeyRef);
         _callbacks[hotkeyId] = callback;
         return true;
     }
