@@ -89,24 +89,24 @@ internal sealed class MacCapture : ICapturePlatform
 
                 // Layer 0 = normal application windows; everything else (status bar, dock,
                 // menu bar extras, notification banners) is noise for window capture.
-                nint kL = CG.CFDictionaryGetValue(dict, kLayer);
+                nint layerValue = CG.CFDictionaryGetValue(dict, kLayer);
                 // A missing or unreadable layer keeps the window, so only an explicit non-zero
                 // layer excludes it.
-                if (kL != nint.Zero && CG.CFNumberGetValue(kL, CG.KCFNumberSInt32Type, out int layer) && layer != 0) continue;
+                if (layerValue != nint.Zero && CG.CFNumberGetValue(layerValue, CG.KCFNumberSInt32Type, out int layer) && layer != 0) continue;
 
-                nint kP = CG.CFDictionaryGetValue(dict, kPid);
+                nint pidValue = CG.CFDictionaryGetValue(dict, kPid);
                 // Windows owned by this process are skipped so the tool never lists its own
                 // overlay or editor.
-                if (kP != nint.Zero && CG.CFNumberGetValue(kP, CG.KCFNumberSInt32Type, out int pid) && pid == Environment.ProcessId) continue;
+                if (pidValue != nint.Zero && CG.CFNumberGetValue(pidValue, CG.KCFNumberSInt32Type, out int pid) && pid == Environment.ProcessId) continue;
 
-                nint kB = CG.CFDictionaryGetValue(dict, kBounds);
-                if (kB == nint.Zero || !CG.CGRectMakeWithDictionaryRepresentation(kB, out var b)) continue;
+                nint boundsValue = CG.CFDictionaryGetValue(dict, kBounds);
+                if (boundsValue == nint.Zero || !CG.CGRectMakeWithDictionaryRepresentation(boundsValue, out var b)) continue;
                 // Windows smaller than 8 points on either side are treated as invisible helpers
                 // and skipped.
                 if (b.Size.Width < 8 || b.Size.Height < 8) continue;
 
-                nint kI = CG.CFDictionaryGetValue(dict, kNumber);
-                if (kI == nint.Zero || !CG.CFNumberGetValue(kI, CG.KCFNumberSInt32Type, out int wid)) continue;
+                nint numberValue = CG.CFDictionaryGetValue(dict, kNumber);
+                if (numberValue == nint.Zero || !CG.CFNumberGetValue(numberValue, CG.KCFNumberSInt32Type, out int wid)) continue;
 
                 string owner = CG.CFStringToString(CG.CFDictionaryGetValue(dict, kOwner));
                 string title = CG.CFStringToString(CG.CFDictionaryGetValue(dict, kName));
