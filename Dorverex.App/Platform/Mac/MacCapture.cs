@@ -55,7 +55,7 @@ internal sealed class MacCapture : ICapturePlatform
         }
 
         // The primary display comes first, then the others from left to right, and indices are
-        // renumbered to match that order; Name still carries the pre-sort number.
+        // renumbered to match that order; DisplayName still carries the pre-sort number.
         return screens
             .OrderByDescending(s => s.IsPrimary)
             .ThenBy(s => s.BoundsPx.X)
