@@ -13,14 +13,14 @@ namespace Dorverex.App.Services;
 public static class SkinManager
 {
     // === Live overlay style — changes with the active skin ======================
-    // The exported image (watermark, annotation text, completion card) is drawn
+    // The overlay text (region picker labels, ZoomIt HUD) is drawn
     // in the theme's own typeface. These hold resolved Avalonia objects so the
     // drawing path does zero string parsing.
     public static SkinPalette Current { get; private set; } = SkinPalette.Dark;
     public static Avalonia.Media.FontFamily OverlayFont { get; private set; } = AnnotationRenderer.TextFont;
     public static Avalonia.Media.FontFamily OverlayMonoFont { get; private set; } = AnnotationRenderer.TextFont;
 
-    /// <summary>Aurora's export mark uses the medium weight; every other skin
+    /// <summary>Aurora's overlay text uses the medium weight; every other skin
     /// uses the semi-bold weight.</summary>
     public static Avalonia.Media.FontWeight OverlayWeight =>
         Current.Id == SkinId.Aurora ? FontWeight.Medium : FontWeight.DemiBold;
@@ -45,7 +45,7 @@ public static class SkinManager
         SkinPalette p = SkinPalette.For(id);
         // Current is set before ApplyClasses runs below, since the classes read it.
         Current = p;
-        // Only Aurora draws exports in its own typeface; every other skin keeps the renderer's
+        // Only Aurora draws overlay text in its own typeface; every other skin keeps the renderer's
         // default text font.
         OverlayFont = p.Id == SkinId.Aurora ? Avalonia.Media.FontFamily.Parse(p.FontFamily) : AnnotationRenderer.TextFont;
         // With no mono family, mono overlay text falls back to the overlay font just chosen, not
@@ -131,7 +131,7 @@ public static class SkinManager
         // keys.
         void Brush(string key, Color c) => d[key] = new SolidColorBrush(c);
 
-        // Raw colours (the playback renderer reads a few of these).
+        // Raw colours, each also as a brush.
         Set("SkinWindow", p.Window);
         Set("SkinChrome", p.Chrome);
         Set("SkinPanel", p.Panel);
