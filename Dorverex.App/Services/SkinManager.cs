@@ -272,7 +272,7 @@ public static class SkinManager
             Color brd = Color.Parse(p.Stroke);
             Color txt = Color.Parse(p.Text);
             // Hovered fills lighten the panel by 5% on Aurora and 8% on the others.
-            Color surFill = Mix(pnl, fwhite, p.Id == SkinId.Aurora ? 0.05 : 0.08);
+            Color fillHover = Mix(pnl, fwhite, p.Id == SkinId.Aurora ? 0.05 : 0.08);
             Color fillPress = Mix(pnl, fblack, 0.15);
             Color fieldBg = p.Id == SkinId.Winamp ? Color.Parse("#0A0A10")
                 : p.Id == SkinId.Aurora ? chr
@@ -291,7 +291,7 @@ public static class SkinManager
             foreach (string k in new[] { "ButtonBackgroundPointerOver", "ToggleButtonBackgroundPointerOver",
                 "ComboBoxBackgroundPointerOver", "ToggleSwitchFillOffPointerOver",
                 "SliderTrackFillPointerOver", "ScrollBarThumbFillPointerOver" })
-                Brush(k, surFill);
+                Brush(k, fillHover);
             foreach (string k in new[] { "ButtonBackgroundPressed", "ToggleButtonBackgroundPressed",
                 "ComboBoxBackgroundPressed", "ToggleSwitchFillOffPressed" })
                 Brush(k, fillPress);
