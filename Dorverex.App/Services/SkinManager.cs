@@ -185,24 +185,22 @@ public static class SkinManager
         Color acc = Color.Parse(p.Accent);
         Color bright = Color.Parse(p.AccentBright);
         Color onA = Color.Parse(p.OnAccent);
-        Color fwhite = Colors.White;
-        Color fblack = Colors.Black;
         // An explicit hover colour wins; otherwise the accent is lightened 12% on dark skins and
         // 10% on light ones.
-        Color hover = p.AccentHover is { } h ? Color.Parse(h) : p.IsDark ? Mix(acc, fwhite, 0.12) : Mix(acc, fwhite, 0.10);
-        Color press = Mix(acc, fblack, 0.15);
+        Color hover = p.AccentHover is { } h ? Color.Parse(h) : p.IsDark ? Mix(acc, Colors.White, 0.12) : Mix(acc, Colors.White, 0.10);
+        Color press = Mix(acc, Colors.Black, 0.15);
 
         // The Fluent accent palette itself — every other stock control resolves
         // through this, so overriding it recolours controls whose own brush keys
         // are internal and unreachable from XAML.
         d["SystemAccentColor"] = acc;
         // Light steps mix toward white and dark steps toward black in 20% increments, up to 60%.
-        d["SystemAccentColorLight1"] = Mix(acc, fwhite, 0.2);
-        d["SystemAccentColorLight2"] = Mix(acc, fwhite, 0.4);
-        d["SystemAccentColorLight3"] = Mix(acc, fwhite, 0.6);
-        d["SystemAccentColorDark1"] = Mix(acc, fblack, 0.2);
-        d["SystemAccentColorDark2"] = Mix(acc, fblack, 0.4);
-        d["SystemAccentColorDark3"] = Mix(acc, fblack, 0.6);
+        d["SystemAccentColorLight1"] = Mix(acc, Colors.White, 0.2);
+        d["SystemAccentColorLight2"] = Mix(acc, Colors.White, 0.4);
+        d["SystemAccentColorLight3"] = Mix(acc, Colors.White, 0.6);
+        d["SystemAccentColorDark1"] = Mix(acc, Colors.Black, 0.2);
+        d["SystemAccentColorDark2"] = Mix(acc, Colors.Black, 0.4);
+        d["SystemAccentColorDark3"] = Mix(acc, Colors.Black, 0.6);
 
         foreach (string k in new[]
         {
@@ -272,14 +270,14 @@ public static class SkinManager
             Color brd = Color.Parse(p.Stroke);
             Color txt = Color.Parse(p.Text);
             // Hovered fills lighten the panel by 5% on Aurora and 8% on the others.
-            Color fillHover = Mix(pnl, fwhite, p.Id == SkinId.Aurora ? 0.05 : 0.08);
-            Color fillPress = Mix(pnl, fblack, 0.15);
+            Color fillHover = Mix(pnl, Colors.White, p.Id == SkinId.Aurora ? 0.05 : 0.08);
+            Color fillPress = Mix(pnl, Colors.Black, 0.15);
             Color fieldBg = p.Id == SkinId.Winamp ? Color.Parse("#0A0A10")
                 : p.Id == SkinId.Aurora ? chr
                 : Color.Parse("#020402");
             // Matrix uses the stroke colour as the frame unchanged; Aurora lightens it by 6% and
             // Winamp by 25%.
-            Color frameBrd = p.Id == SkinId.Matrix ? brd : Mix(brd, fwhite, p.Id == SkinId.Aurora ? 0.06 : 0.25);
+            Color frameBrd = p.Id == SkinId.Matrix ? brd : Mix(brd, Colors.White, p.Id == SkinId.Aurora ? 0.06 : 0.25);
 
             // Button fills, toggle hosts, the combo box, flyouts and the
             // ToggleSwitch's *off* state all read as fills, not surface text.
