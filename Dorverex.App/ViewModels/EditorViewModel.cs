@@ -21,7 +21,7 @@ public sealed partial class EditorViewModel : ObservableObject
 {
     public ObservableCollection<RecentItem> Recent { get; } = new();
     public IReadOnlyList<SwatchItem> Swatches { get; } = MarkColors.All
-        .Select(h => new SwatchItem(h) { IsSelected = h == "#FF3B30" }).ToList();
+        .Select(h => new SwatchItem(h) { IsSelected = h == MarkColors.Red }).ToList();
 
     [ObservableProperty] private Bitmap? image;
     [ObservableProperty] private string? imagePath;
@@ -37,7 +37,7 @@ public sealed partial class EditorViewModel : ObservableObject
 
     // — the pen/brush used for *new* marks. Changing it while something is
     // selected restyles that object (see UpdateSelected).
-    [ObservableProperty] private string color = "#FF3B30";
+    [ObservableProperty] private string color = MarkColors.Red;
     [ObservableProperty] private double strokeWidth = 4;
     [ObservableProperty] private double opacity = 1;
     [ObservableProperty] private double fontSize = 24;
@@ -447,11 +447,11 @@ public sealed partial class EditorViewModel : ObservableObject
             EditorTool.Highlighter => new PenAnnotation
             {
                 Points = new[] { a, b }, Highlight = true,
-                Color = Color == "#FF3B30" ? "#FFCC00" : Color,
+                Color = Color == MarkColors.Red ? MarkColors.Yellow : Color,
                 Width = StrokeWidth, Opacity = Opacity,
             },
             EditorTool.Highlight => new HighlightAnnotation { Box = box,
-                Color = Color == "#FF3B30" ? "#FFCC00" : Color, Opacity = 0.45 },
+                Color = Color == MarkColors.Red ? MarkColors.Yellow : Color, Opacity = 0.45 },
             EditorTool.Text => new TextAnnotation { Box = box, Text = "",
                 FontSize = FontSize, Bold = Bold, Background = (TextBackground)TextBackgroundIndex,
                 Color = Color, Width = 0, Opacity = Opacity },
