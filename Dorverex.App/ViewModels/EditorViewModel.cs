@@ -428,7 +428,7 @@ public sealed partial class EditorViewModel : ObservableObject
     public Annotation? CreateMark(Pt a, Pt b)
     {
         var box = Box.FromPoints(a, b);
-        Annotation made = Tool switch
+        return Tool switch
         {
             EditorTool.Arrow => new LineAnnotation { A = a, B = b, Arrow = ArrowHead,
                 Color = Color, Width = StrokeWidth, Opacity = Opacity },
@@ -474,7 +474,6 @@ public sealed partial class EditorViewModel : ObservableObject
             },
             _ => null!,
         };
-        return made;
     }
 
     // — object commands ————————————————————————————————————————————————————
