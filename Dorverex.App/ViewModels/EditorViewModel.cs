@@ -174,7 +174,7 @@ public sealed partial class EditorViewModel : ObservableObject
         Title = path == null ? "" : Path.GetFileNameWithoutExtension(path);
         SizeText = Loc.F("editor.size", ("w", pixels.Width), ("h", pixels.Height));
         // Each opened capture starts a fresh history, so undo never crosses into another image;
-        // the 200 is passed as a second argument to History.
+        // it keeps at most 200 undo steps.
         _history = new History<Document>(doc, 200);
         SelectedId = null;
         PendingCrop = null;
