@@ -151,7 +151,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     public void SetFolder(string folder)
     {
         // The property is set directly, and the setting is then saved through Apply. This saves
-        // the value even though no change hook for CaptureFolder is shown here.
+        // the value, as CaptureFolder has no change hook of its own.
         CaptureFolder = folder;
         Apply(s => s with { CaptureFolder = folder });
     }
