@@ -51,7 +51,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public bool IsRegion => S.Mode == "region";
     public bool IsWindow => S.Mode == "window";
     public bool IsScreen => S.Mode == "screen";
-    public string DefaultEffectsSummary => Loc.T("capture.hint." + S.Mode);
+    public string ModeHint => Loc.T("capture.hint." + S.Mode);
 
     [RelayCommand]
     private void SelectMode(string mode) => Update(s => s with { Mode = mode });

@@ -29,7 +29,7 @@ public class MainWindowViewModelTests
         Assert.Equal(("window", 5, true, false, false), (s.Mode, s.DelaySeconds, s.IncludeCursor, s.OpenEditor, s.ZoomItEnabled));
         Assert.True(vm.IsWindow);
         Assert.False(vm.IsRegion);
-        Assert.Equal(Dorverex.Core.I18n.Loc.T("capture.hint.window"), vm.DefaultEffectsSummary);
+        Assert.Equal(Dorverex.Core.I18n.Loc.T("capture.hint.window"), vm.ModeHint);
         // Saved to the data folder, so a restart reads the same choices back.
         var saved = Dorverex.Core.Settings.SettingsStore.Load(Path.Combine(AppPaths.DataFolder, "settings.json"), new());
         Assert.Equal(("window", 5), (saved.Mode, saved.DelaySeconds));
