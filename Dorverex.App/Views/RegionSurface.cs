@@ -157,8 +157,8 @@ internal sealed class RegionSurface : Control
     {
         // "n" and "s" fall through to the centre x, and "e" and "w" to the centre y, giving edge
         // midpoints.
-        double x = h.Contains('w') ? (double)b.X : h.Contains('e') ? (double)b.Right : b.Center.X;
-        double y = h.Contains('n') ? (double)b.Y : h.Contains('s') ? (double)b.Bottom : b.Center.Y;
+        double x = h.Contains('w') ? b.X : h.Contains('e') ? b.Right : b.Center.X;
+        double y = h.Contains('n') ? b.Y : h.Contains('s') ? b.Bottom : b.Center.Y;
         return new Point(x, y);
     }
 
