@@ -370,7 +370,7 @@ internal sealed class RegionSurface : Control
             DrawHint(ctx, Loc.T("region.hint"), Loc.T("region.keys"), label);
             if (_pointerInside)
             {
-                // 十字辅助线 + 放大镜（M4：hover 即显示像素级指示）。
+                // 十字辅助线 + 放大镜（hover 即显示像素级指示）。
                 var cross = new Pen(new ImmutableSolidColorBrush(Colors.White, 0.5), 1);
                 ctx.DrawLine(cross, new Point(0, _pointer.Y), new Point(full.Width, _pointer.Y));
                 ctx.DrawLine(cross, new Point(_pointer.X, 0), new Point(_pointer.X, full.Height));
