@@ -17,8 +17,8 @@ namespace Dorverex.App.Views;
 /// <summary>
 /// 区域选择画布：抓屏缩略图 + 半透明蒙层 + 框选框 + 放大镜；
 /// window 模式下是整窗枪（命中项高亮，单击确认）。
-/// 公开 <see cref="Box"/>（当前框，逻辑坐标，相对本屏左上角）供录制期面板读，
-/// 以及 <see cref="Preview"/> 供录制期拖角预览（不退出选择）。
+/// 公开 <see cref="Box"/>（当前框，逻辑坐标，相对本屏左上角）供操作栏读，
+/// 以及 <see cref="Preview"/> 供直接设框预览（不退出选择）。
 /// 坐标契约：拿到的整数框 = 逻辑坐标 × UnitsPerLogical，取整。
 /// </summary>
 internal sealed class RegionSurface : Control
@@ -41,7 +41,7 @@ internal sealed class RegionSurface : Control
     private bool _pointerInside;
     private (WindowInfo W, Rect R)? _hover;
 
-    /// <summary>框变了（拖完/键盘微调/顶层判定）——录制期面板的命令刷新靠这个。</summary>
+    /// <summary>框变了（拖完/键盘微调/顶层判定）——操作栏的显示与位置靠这个。</summary>
     public event Action? BoxChanged;
 
     public RegionSurface(RegionSession session, ScreenInfo screen, Bitmap shot, double unitsPerLogical)
@@ -66,7 +66,7 @@ internal sealed class RegionSurface : Control
     /// <summary>当前框（逻辑坐标，相对本屏左上角）。null = 还没框。</summary>
     public Rect? Box => _box;
 
-    /// <summary>录制期预览：直接设框，不退出选择。</summary>
+    /// <summary>预览：直接设框，不退出选择。</summary>
     internal void Preview(Rect box)
     {
         _box = box;
@@ -87,7 +87,7 @@ internal sealed class RegionSurface : Control
         r.Width * _unitsPerLogical,
         r.Height * _unitsPerLogical);
 
-    /// <summary>确认当前框（回车）。录制期忽略。</summary>
+    /// <summary>确认当前框（回车）。选择结束后忽略。</summary>
     public void Confirm()
     {
         if (_session.IsDone) return;
@@ -96,7 +96,7 @@ internal sealed class RegionSurface : Control
             _session.Complete(new RegionPick(_screen, ToPx(b).Round()));
     }
 
-    /// <summary>⌘⇧F：把这块屏幕整个发出去（全屏录制的"先套区域再 f 确认"）。</summary>
+    /// <summary>空格或 Ctrl+Shift+F：把这块屏幕整个发出去。</summary>
     private void ConfirmScreen() =>
         _session.Complete(new RegionPick(_screen, _screen.BoundsPx));
 
