@@ -95,9 +95,7 @@ public static class Program
         }
         catch (Exception ex)
         {
-            // Both names are fixed text inside the interpolation, so the message never depends on
-            // the actual process path.
-            UpdateLog.Write($"could not hand over to {"JalbetiaSnap.exe"}, running as {"Dorverex.exe"}: {ex.Message}");
+            UpdateLog.Write($"could not hand over to JalbetiaSnap.exe, running as Dorverex.exe: {ex.Message}");
             return false;
         }
     }
