@@ -21,7 +21,7 @@ public sealed partial class EditorViewModel : ObservableObject
 {
     public ObservableCollection<RecentItem> Recent { get; } = new();
     public IReadOnlyList<SwatchItem> Swatches { get; } = MarkColors.All
-        .Select(h => new SwatchItem(h) { IsSelected = h == "#FF3B30" }).ToList();
+        .Select(h => new SwatchItem(h) { IsSelected = h == MarkColors.Red }).ToList();
 
     [ObservableProperty] private Bitmap? image;
     [ObservableProperty] private string? imagePath;
@@ -37,7 +37,7 @@ public sealed partial class EditorViewModel : ObservableObject
 
     // — the pen/brush used for *new* marks. Changing it while something is
     // selected restyles that object (see UpdateSelected).
-    [ObservableProperty] private string color = "#FF3B30";
+    [ObservableProperty] private string color = MarkColors.Red;
     [ObservableProperty] private double strokeWidth = 4;
     [ObservableProperty] private double opacity = 1;
     [ObservableProperty] private double fontSize = 24;
@@ -174,7 +174,7 @@ public sealed partial class EditorViewModel : ObservableObject
         Title = path == null ? "" : Path.GetFileNameWithoutExtension(path);
         SizeText = Loc.F("editor.size", ("w", pixels.Width), ("h", pixels.Height));
         // Each opened capture starts a fresh history, so undo never crosses into another image;
-        // the 200 is passed as a second argument to History.
+        // it keeps at most 200 undo steps.
         _history = new History<Document>(doc, 200);
         SelectedId = null;
         PendingCrop = null;
@@ -428,7 +428,7 @@ public sealed partial class EditorViewModel : ObservableObject
     public Annotation? CreateMark(Pt a, Pt b)
     {
         var box = Box.FromPoints(a, b);
-        Annotation made = Tool switch
+        return Tool switch
         {
             EditorTool.Arrow => new LineAnnotation { A = a, B = b, Arrow = ArrowHead,
                 Color = Color, Width = StrokeWidth, Opacity = Opacity },
@@ -447,11 +447,11 @@ public sealed partial class EditorViewModel : ObservableObject
             EditorTool.Highlighter => new PenAnnotation
             {
                 Points = new[] { a, b }, Highlight = true,
-                Color = Color == "#FF3B30" ? "#FFCC00" : Color,
+                Color = Color == MarkColors.Red ? MarkColors.Yellow : Color,
                 Width = StrokeWidth, Opacity = Opacity,
             },
             EditorTool.Highlight => new HighlightAnnotation { Box = box,
-                Color = Color == "#FF3B30" ? "#FFCC00" : Color, Opacity = 0.45 },
+                Color = Color == MarkColors.Red ? MarkColors.Yellow : Color, Opacity = 0.45 },
             EditorTool.Text => new TextAnnotation { Box = box, Text = "",
                 FontSize = FontSize, Bold = Bold, Background = (TextBackground)TextBackgroundIndex,
                 Color = Color, Width = 0, Opacity = Opacity },
@@ -474,7 +474,6 @@ public sealed partial class EditorViewModel : ObservableObject
             },
             _ => null!,
         };
-        return made;
     }
 
     // — object commands ————————————————————————————————————————————————————
